@@ -1,0 +1,48 @@
+using System;
+using System.Text;
+using LordaRo.Control;
+
+namespace ControlProtocol2
+{
+    internal sealed class InvalidResponseException : Exception
+    {
+        private readonly SlotKind layer;
+
+        public InvalidResponseException(SlotKind layer) : base("invalid_response")
+        {
+            this.layer = layer;
+        }
+
+        internal SlotKind Layer
+        {
+            get { return layer; }
+        }
+    }
+
+    internal sealed record DecodingResult(
+        ControlRequest? Request,
+        ResponseCode Code,
+        string? EchoId,
+        SlotKind Layer)
+    {
+        public bool Ok
+        {
+            // Success depends only on Request being present; Code is not consulted.
+            get { return Request is not null; }
+        }
+
+        public override string ToString()
+        {
+            var builder = new StringBuilder();
+            // The label is "RequestDecoding", not the record's type name.
+            builder.Append("RequestDecoding");
+            builder.Append(" { ");
+            // PrintMembers returns true only when it wrote members, so the separating space is
+            // added just then.
+            if (PrintMembers(builder))
+                builder.Append(' ');
+            builder.Append('}');
+            return builder.ToString();
+        }
+    }
+}
