@@ -6,7 +6,7 @@ internal static partial class ControlCodec
 {
     /// <summary>
     /// Throwing wrapper around FieldReader for response decoding. Every check raises ParseFailure,
-    /// which DecodeWithFallback turns into a layered ControlDecodeException.
+    /// which DecodeWithFallback turns into a layered InvalidResponseException.
     /// </summary>
     private sealed class ResponseReader
     {

@@ -24,11 +24,11 @@ internal static partial class ControlCodec
     {
         if (body.Length == 0 || body.Length > 65_536)
         {
-            throw new ControlDecodeException(SlotKind.First);
+            throw new InvalidResponseException(SlotKind.First);
         }
         if (!JsonParser.TryParse(body, out var root))
         {
-            throw new ControlDecodeException(SlotKind.FirstAlt);
+            throw new InvalidResponseException(SlotKind.FirstAlt);
         }
         return root;
     }
@@ -51,9 +51,9 @@ internal static partial class ControlCodec
             }
             catch (ParseFailure)
             {
-                throw new ControlDecodeException(SlotKind.Second);
+                throw new InvalidResponseException(SlotKind.Second);
             }
-            throw new ControlDecodeException(SlotKind.SecondAlt);
+            throw new InvalidResponseException(SlotKind.SecondAlt);
         }
     }
 

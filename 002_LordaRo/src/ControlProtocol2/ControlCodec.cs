@@ -232,16 +232,16 @@ internal static partial class ControlCodec
     /// rejection layer tells a shape error (Second) apart from a value-rule error (SecondAlt).
     /// Empty or oversized bodies and malformed JSON are reported first with their own layers.
     /// </summary>
-    internal static ControlDecodeResult DecodeRequest(ReadOnlySpan<byte> body)
+    internal static DecodingResult DecodeRequest(ReadOnlySpan<byte> body)
     {
         // Request bodies are limited to 16 KiB. Responses and events have a separate 64 KiB limit.
         if (body.Length == 0 || body.Length > 16_384)
         {
-            return new ControlDecodeResult(null, ResponseCode.InvalidRequest, null, SlotKind.First);
+            return new DecodingResult(null, ResponseCode.InvalidRequest, null, SlotKind.First);
         }
         if (!JsonParser.TryParse(body, out var root))
         {
-            return new ControlDecodeResult(null, ResponseCode.InvalidRequest, null, SlotKind.FirstAlt);
+            return new DecodingResult(null, ResponseCode.InvalidRequest, null, SlotKind.FirstAlt);
         }
 
         // The first pass runs with every semantic rule enforced. Only when it fails is the
@@ -257,7 +257,7 @@ internal static partial class ControlCodec
         return rejected;
     }
 
-    private static ControlDecodeResult DecodeRequest(JsonValue root, FieldReader reader)
+    private static DecodingResult DecodeRequest(JsonValue root, FieldReader reader)
     {
         if (root.Kind != Level.Default)
         {
@@ -307,7 +307,7 @@ internal static partial class ControlCodec
         var parameters = DecodeParams(method, members["params"], reader);
         return parameters is null
             ? ErrorResponse(ResponseCode.InvalidRequest, requestId)
-            : new ControlDecodeResult(new ControlRequest(requestId, method, parameters), ResponseCode.InvalidRequest, null, SlotKind.First);
+            : new DecodingResult(new ControlRequest(requestId, method, parameters), ResponseCode.InvalidRequest, null, SlotKind.First);
     }
 
     /// <summary>
@@ -590,9 +590,9 @@ internal static partial class ControlCodec
     /// Error results always use the Second layer. DecodeRequest overrides the layer when the
     /// schema-only pass succeeds.
     /// </summary>
-    internal static ControlDecodeResult ErrorResponse(ResponseCode code, string? echo)
+    internal static DecodingResult ErrorResponse(ResponseCode code, string? echo)
     {
-        return new ControlDecodeResult(null, code, echo, SlotKind.Second);
+        return new DecodingResult(null, code, echo, SlotKind.Second);
     }
 
     internal static class SchemaFields

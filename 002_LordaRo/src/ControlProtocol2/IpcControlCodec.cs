@@ -25,6 +25,17 @@ namespace ControlProtocol2
         string? EchoId,
         SlotKind Layer)
     {
+        /// <summary>
+        /// Settable, so a decoder can name the layer after a second, schema-only pass.
+        /// </summary>
+        public SlotKind Layer { get; set; } = Layer;
+
+        /// <summary>The same result as a rejection: a copy without a request.</summary>
+        public DecodingResult ToRejection()
+        {
+            return this with { Request = null };
+        }
+
         public bool Ok
         {
             // Success depends only on Request being present; Code is not consulted.

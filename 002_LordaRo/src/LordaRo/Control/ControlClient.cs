@@ -10,11 +10,11 @@ public sealed class ControlClient
     /// Supplies the pipe endpoint and the per-method attempt timeouts; the same transport is handed
     /// to each status subscription.
     /// </summary>
-    private readonly IControlTransport _transport;
+    private readonly ConnectOptions _transport;
 
     /// <summary>Initializes a control client for the local service.</summary>
     /// <remarks>Uses the service's production Windows named pipe.</remarks>
-    public ControlClient() : this(IControlTransport.Production)
+    public ControlClient() : this(ConnectOptions.Production)
     {
     }
 
@@ -22,7 +22,7 @@ public sealed class ControlClient
     /// Lets a different transport, with its own pipe and timeouts, be supplied in place of the
     /// production one.
     /// </summary>
-    internal ControlClient(IControlTransport transport) => _transport = transport;
+    internal ControlClient(ConnectOptions transport) => _transport = transport;
 
     /// <summary>Loads the status snapshot without enabling telemetry events.</summary>
     /// <param name="cancellation">Stops local waiting for the response; it does not cancel an applied service operation.</param>
@@ -186,7 +186,7 @@ public sealed class ControlClient
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         // The deadline is chosen per method by the transport, so slow operations such as
         // connecting a tunnel can get a longer budget than a status read.
-        timeout.CancelAfter(_transport.AttemptTimeout(method));
+        timeout.CancelAfter(_transport.TimeoutFor(method));
         try
         {
             // Each call opens its own pipe connection and disposes it after one reply, so no state
@@ -231,7 +231,7 @@ public sealed class ControlClient
             // operator relies on the codec always supplying a result for an ok response.
             return response.Ok ? response.Result! : throw new ControlException(ControlFailure.Rejected, response.Error);
         }
-        catch (ControlProtocolException)
+        catch (InvalidResponseException)
         {
             throw new ControlException(ControlFailure.InvalidResponse);
         }

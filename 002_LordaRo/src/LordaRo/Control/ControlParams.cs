@@ -42,3 +42,17 @@ public sealed record ListNodesParams(string RegionId) : RequestParams;
 /// </summary>
 public sealed record ConnectParams(string InstanceId, ulong ExpectedGeneration,
     string GameId, string GameRegionId, string NodeId) : RequestParams;
+
+public sealed record StartEmailVerificationParams(string Purpose, string Email, string Username,
+    SecretString Password, SecretString CaptchaToken, string Locale) : RequestParams
+{
+    // Never print the credentials.
+    public override string ToString() => "StartEmailVerificationParams { [redacted] }";
+}
+
+public sealed record ConfirmEmailVerificationParams(AccountToken ChallengeId, SecretString Code,
+    SecretString Password) : RequestParams
+{
+    // Never print the credentials.
+    public override string ToString() => "ConfirmEmailVerificationParams { [redacted] }";
+}

@@ -22,7 +22,7 @@ public sealed class ControlException : Exception
 
     // The failures that mean the service could not be reached; never Rejected.
     public bool ServiceUnreachable => Failure is
-        ControlFailure.NotInstalled or ControlFailure.NotRunning
+        ControlFailure.ServiceNotInstalled or ControlFailure.ServiceNotRunning
         or ControlFailure.ServiceUnavailable or ControlFailure.PipeUnavailable
         or ControlFailure.IdentityMismatch or ControlFailure.IdentityUnverifiable;
 

@@ -101,3 +101,15 @@ public sealed record PayTicketResult(
         return $"PayTicketResult {{ Url = {"[redacted]"}, ExpiresAtMs = {ExpiresAtMs} }}";
     }
 }
+
+/// <summary>Reply payload for `registration_config`: the captcha provider, its site key and origin.</summary>
+public sealed record RegistrationConfigResult(string Provider, string SiteKey, string Origin);
+
+/// <summary>
+/// Reply payload for `start_email_verification`: the challenge to confirm, when it expires and
+/// when a new code may be asked for, both in milliseconds since the UNIX epoch.
+/// </summary>
+public sealed record StartEmailVerificationResult(AccountToken ChallengeId, ulong ExpiresAtMs, ulong ResendAfterMs);
+
+/// <summary>Reply payload for `confirm_email_verification`.</summary>
+public sealed record ConfirmEmailVerificationResult(bool Verified);

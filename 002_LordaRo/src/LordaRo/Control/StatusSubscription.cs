@@ -237,7 +237,7 @@ public sealed class StatusSubscription : IAsyncDisposable, IDisposable
                     {
                          update = ControlCodec.DecodeEvent(packet);
                     }
-                    catch (BinaryProtocolException)
+                    catch (InvalidResponseException)
                     {
                          return "invalid_response";
                     }
