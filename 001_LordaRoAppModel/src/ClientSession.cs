@@ -92,7 +92,7 @@ public sealed partial class ClientSession : IAsyncDisposable
     private bool paymentBusy;
     private bool paymentPending;
     private Notice? paymentNotice;
-    private PaymentPolling paymentPolling = PaymentPolling.Product;
+    private PaymentPollSchedule paymentPolling = PaymentPollSchedule.Product;
 
     private IReadOnlyList<CatalogGame> catalog = [];
     private CatalogGame? selectedGame;
@@ -207,7 +207,7 @@ public sealed partial class ClientSession : IAsyncDisposable
     {
         get
         {
-            if (Phase is not (AccountPhase.LoggedOut or AccountPhase.LoginRequired))
+            if (Phase is not AccountPhase.LoginRequired)
                 return false;
 
             // A service issue always allows a retry; otherwise only these transient or account
@@ -315,7 +315,7 @@ public sealed partial class ClientSession : IAsyncDisposable
     }
 
     /// <summary>決済の反映を見ている間の待ち時間の推移。</summary>
-    internal PaymentPolling PaymentPolling
+    internal PaymentPollSchedule PaymentPolling
     {
         get => paymentPolling;
         set => paymentPolling = value;
@@ -557,7 +557,7 @@ public sealed partial class ClientSession : IAsyncDisposable
         if (disposed)
             return;
 
-        if (Phase is AccountPhase.LoggedOut or AccountPhase.LoginRequired)
+        if (Phase is AccountPhase.LoginRequired)
         {
             await StartAsync();
             return;
@@ -589,7 +589,7 @@ public sealed partial class ClientSession : IAsyncDisposable
         // Checks run in order: a missing username is reported before a malformed one, and the
         // password is checked last.
         string? invalid = username.Length == 0 ? "username_required"
-            : !Identifiers.IsValidUsername(username) ? "username_invalid"
+            : !CatalogInput.IsValidText(username) ? "username_invalid"
             : password.IsEmpty ? "password_required"
             : null;
 
@@ -822,7 +822,7 @@ public sealed partial class ClientSession : IAsyncDisposable
 
         if (clear)
             clear = current.Owner == LineageOwner.Other
-                || current.State is not (ControlState.Starting or ControlState.Connecting or ControlState.Authorizing or ControlState.Reconnecting);
+                || current.State is not (ControlState.Authenticating or ControlState.PreparingNetwork or ControlState.Handshaking or ControlState.Recovering);
 
         if (clear)
         {
@@ -891,8 +891,8 @@ public sealed partial class ClientSession : IAsyncDisposable
             if (!StatusPresenter.CanStartFrom(current))
             {
                 CommandNotice = Notice.Of(
-                    current.Owner == LineageOwner.Other ? ControlWire.Name(ResponseCode.OwnedElsewhere)
-                        : current.State == ControlState.RepairRequired ? ControlWire.Name(ResponseCode.RepairRequired)
+                    current.Owner == LineageOwner.Other ? ControlWire.Name(ResponseCode.OwnedByOtherUser)
+                        : current.State == ControlState.NeedsRepair ? ControlWire.Name(ResponseCode.NeedsRepair)
                         : "state_changed",
                     NoticeKind.Warning);
                 return;
@@ -968,7 +968,7 @@ public sealed partial class ClientSession : IAsyncDisposable
             current = await client.GetStatusAsync(lifetime.Token);
             Apply(current);
         }
-        catch (ControlException e) when (e.Failure is ControlFailure.Unreachable or ControlFailure.Disconnected)
+        catch (ControlException e) when (e.ServiceUnreachable || e.Failure is ControlFailure.Disconnected)
         {
             return ExitPlan.Now;
         }
@@ -977,7 +977,7 @@ public sealed partial class ClientSession : IAsyncDisposable
             ReportUnreachable(e);
             Notify();
             // Any other failure holds the exit and shows the error so the user can choose.
-            return ExitPlan.Available(Notice.Of(e));
+            return ExitPlan.WithProblem(Notice.Of(e));
         }
         catch (OperationCanceledException)
         {
@@ -998,7 +998,7 @@ public sealed partial class ClientSession : IAsyncDisposable
             if (stopped.Kind is OutcomeKind.Succeeded or OutcomeKind.Stale or OutcomeKind.Abandoned)
                 return ExitPlan.Now;
 
-            return ExitPlan.Available(stopped.Notice ?? Notice.Of("exit_unconfirmed", NoticeKind.Error));
+            return ExitPlan.WithProblem(stopped.Notice ?? Notice.Of("exit_unconfirmed", NoticeKind.Error));
         }
         finally
         {
@@ -1024,16 +1024,16 @@ public sealed partial class ClientSession : IAsyncDisposable
         {
             return current.State switch
             {
-                ControlState.Stopped => new CommandOutcome(OutcomeKind.Stale, Notice.Of("already_stopped", NoticeKind.Info)),
+                ControlState.Idle => new CommandOutcome(OutcomeKind.Stale, Notice.Of("already_stopped", NoticeKind.Info)),
                 ControlState.Stopping => new CommandOutcome(OutcomeKind.Stale, Notice.Of("already_stopping", NoticeKind.Info)),
                 _ => new CommandOutcome(OutcomeKind.Failed,
-                    Notice.Of(ControlWire.Name(ResponseCode.OwnedElsewhere), NoticeKind.Warning)),
+                    Notice.Of(ControlWire.Name(ResponseCode.OwnedByOtherUser), NoticeKind.Warning)),
             };
         }
 
         // Recorded before sending because the state will have moved by the time the outcome
         // returns.
-        bool repair = current.State == ControlState.RepairRequired;
+        bool repair = current.State == ControlState.NeedsRepair;
 
         var outcome = await SendCommandAsync(
             ControlMethod.Disconnect,
@@ -1160,7 +1160,7 @@ public sealed partial class ClientSession : IAsyncDisposable
     }
 
     private static bool IsServerSideFailure(ControlException e) =>
-        e.Failure is ControlFailure.Rejected or ControlFailure.ServerError;
+        e.Failure is ControlFailure.Rejected;
 
     /// <summary>
     /// Any other locale, including a regional variant such as "ja-JP", falls back to "en".
@@ -1433,7 +1433,7 @@ public sealed partial class ClientSession : IAsyncDisposable
             ReportUnreachable(e);
 
             // An older service without this method is marked unsupported, with no error notice.
-            if (e.ServerCode == ResponseCode.MethodNotFound)
+            if (e.ServerCode == ResponseCode.UnsupportedMethod)
             {
                 MembershipUnsupported = true;
                 MembershipNotice = null;
@@ -1719,7 +1719,7 @@ public sealed partial class ClientSession : IAsyncDisposable
             ReportRouteFailure(e);
 
             // 出口地域がなくなっていたら一覧から選び直させる。
-            if (e.ServerCode == ResponseCode.RegionNotFound)
+            if (e.ServerCode == ResponseCode.RegionUnavailable)
                 _ = LoadRegionsAsync(RouteNotice);
 
             return;
@@ -1822,7 +1822,7 @@ public sealed partial class ClientSession : IAsyncDisposable
             return "node_not_available";
 
         // Identifier format is checked last, after every selection exists.
-        if (!Identifiers.IsValid(game.Id) || !Identifiers.IsValid(gameRegion.Id) || !Identifiers.IsValid(node.Id))
+        if (!CatalogInput.IsValidId(game.Id) || !CatalogInput.IsValidId(gameRegion.Id) || !CatalogInput.IsValidId(node.Id))
             return "invalid_selection";
 
         return null;
@@ -1903,7 +1903,7 @@ public sealed partial class ClientSession : IAsyncDisposable
                 StreamNotice = new StreamNotice(interrupted.Code, time.GetUtcNow() + interrupted.RetryIn);
 
                 if (ErrorText.FailureOf(interrupted.Code) is { } failure
-                    && failure is not (ControlFailure.Rejected or ControlFailure.ServerError or ControlFailure.InvalidResponse))
+                    && failure is not (ControlFailure.Rejected or ControlFailure.InvalidResponse))
                     ServiceIssue = ServiceIssue.Of(failure);
 
                 break;

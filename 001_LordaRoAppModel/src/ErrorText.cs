@@ -4,10 +4,10 @@ public static class ErrorText
 {
     /// <summary>
     /// Only Rejected errors carry a server code; a Rejected error without one is shown as
-    /// InternalError text.
+    /// ServiceUnavailable text.
     /// </summary>
     public static string Of(ControlException error) => error.Failure is ControlFailure.Rejected
-        ? Response(error.ServerCode ?? ResponseCode.InternalError) : Failure(error.Failure);
+        ? Response(error.ServerCode ?? ResponseCode.ServiceUnavailable) : Failure(error.Failure);
     public static string Failure(ControlFailure failure) =>
         FailureNames.TryGetValue(failure, out var name) ? name : UnknownCode;
     /// <summary>
@@ -48,7 +48,7 @@ public static class ErrorText
     /// instead of the generic server message.
     /// </summary>
     public static string LoginCode(ControlException error) =>
-        error.ServerCode == ResponseCode.SessionStateConflict ? "login_state_conflict" : error.Code;
+        error.ServerCode == ResponseCode.InvalidState ? "login_state_conflict" : error.Code;
 
     /// <summary>
     /// ServiceUnavailable and Rejected have no entry here, so their codes from CodeOf do not map
@@ -120,52 +120,52 @@ public static class ErrorText
     };
     private static readonly Dictionary<ResponseCode, string> ResponseNames = new()
     {
-        [ResponseCode.Accepted] = L10n.T("s0271"), [ResponseCode.Superseded] = L10n.T("s0272"),
-        [ResponseCode.RepairRequired] = L10n.T("s0273"), [ResponseCode.ExitRequired] = L10n.T("s0274"),
-        [ResponseCode.InvalidCredentials] = L10n.T("s0275"), [ResponseCode.AccountBanned] = L10n.T("s0276"),
-        [ResponseCode.MembershipExpired] = L10n.T("s0277"), [ResponseCode.NoActiveGames] = L10n.T("s0278"),
-        [ResponseCode.InvalidRequest] = L10n.T("s0279"), [ResponseCode.InvalidToken] = L10n.T("s0280"),
-        [ResponseCode.SessionStateConflict] = L10n.T("s0281"),
-        [ResponseCode.UnsupportedProtocol] = L10n.T("s0282"), [ResponseCode.SessionLimitReached] = L10n.T("s0283"),
-        [ResponseCode.LogoutUnconfirmed] = L10n.T("s0284"), [ResponseCode.InternalError] = L10n.T("s0285"),
-        [ResponseCode.RateLimited] = L10n.T("s0286"),
-        [ResponseCode.CredentialStoreUnavailable] = L10n.T("s0287"), [ResponseCode.RouteCatalogUnavailable] = L10n.T("s0288"),
-        [ResponseCode.SelectionUnavailable] = L10n.T("s0289"), [ResponseCode.NetworkConfigurationFailed] = L10n.T("s0290"),
-        [ResponseCode.RouteLimitExceeded] = L10n.T("s0291"), [ResponseCode.ServiceUnavailable] = L10n.T("s0292"),
+        [ResponseCode.DuplicateRequest] = L10n.T("s0271"), [ResponseCode.StaleGeneration] = L10n.T("s0272"),
+        [ResponseCode.NeedsRepair] = L10n.T("s0273"), [ResponseCode.UnsupportedMethod] = L10n.T("s0274"),
+        [ResponseCode.InvalidCredentials] = L10n.T("s0275"), [ResponseCode.Unauthorized] = L10n.T("s0276"),
+        [ResponseCode.NotEntitled] = L10n.T("s0277"), [ResponseCode.OwnedByOtherUser] = L10n.T("s0278"),
+        [ResponseCode.InvalidRequest] = L10n.T("s0279"), [ResponseCode.NotLoggedIn] = L10n.T("s0280"),
+        [ResponseCode.InvalidState] = L10n.T("s0281"),
+        [ResponseCode.UnsupportedVersion] = L10n.T("s0282"), [ResponseCode.DeviceLimit] = L10n.T("s0283"),
+        [ResponseCode.Busy] = L10n.T("s0284"), [ResponseCode.OutputUnavailable] = L10n.T("s0285"),
+        [ResponseCode.EmailVerificationRequired] = L10n.T("s0286"),
+        [ResponseCode.AccountUnavailable] = L10n.T("s0287"), [ResponseCode.RegionUnavailable] = L10n.T("s0288"),
+        [ResponseCode.EmailRequired] = L10n.T("s0289"), [ResponseCode.CaptchaFailed] = L10n.T("s0290"),
+        [ResponseCode.VerificationInvalid] = L10n.T("s0291"), [ResponseCode.ServiceUnavailable] = L10n.T("s0292"),
         [ResponseCode.AccountDisabled] = L10n.T("account.disabled"),
-        [ResponseCode.AccountRateLimited] = L10n.T("account.rate-limited"),
+        [ResponseCode.RateLimited] = L10n.T("account.rate-limited"),
         [ResponseCode.EmailAlreadyRegistered] = L10n.T("account.email-already-registered")
     };
     private static readonly Dictionary<StatusCode, string> StatusNames = new()
     {
-        [StatusCode.NotRunning] = L10n.T("s0293"), [StatusCode.TransientAttemptFailed] = L10n.T("s0294"),
-        [StatusCode.TransientRetryInterrupted] = L10n.T("s0295"), [StatusCode.PrepareInterruptionPending] = L10n.T("s0296"),
-        [StatusCode.PrepareCleanupRequired] = L10n.T("s0297"), [StatusCode.DriverRepairRequired] = L10n.T("s0298"),
-        [StatusCode.RepairRequired] = L10n.T("s0299"), [StatusCode.LogoutUnconfirmed] = L10n.T("s0300"),
-        [StatusCode.NetworkRestoreUnconfirmed] = L10n.T("s0301"), [StatusCode.RestoreEvidenceAmbiguous] = L10n.T("s0302"),
-        [StatusCode.ExitAcknowledged] = L10n.T("s0303"), [StatusCode.SystemNetworkReconnectRequired] = L10n.T("s0304"),
-        [StatusCode.ApplicationExitInProgress] = L10n.T("s0305"), [StatusCode.ExitRequested] = L10n.T("s0306"),
-        [StatusCode.ResumeRequiresReconnect] = L10n.T("s0307"),
+        [StatusCode.NotLoggedIn] = L10n.T("s0293"), [StatusCode.AuthorizationDenied] = L10n.T("s0294"),
+        [StatusCode.AuthorizationExpired] = L10n.T("s0295"), [StatusCode.AuthUnavailable] = L10n.T("s0296"),
+        [StatusCode.InvalidPlan] = L10n.T("s0297"), [StatusCode.NodeUnavailable] = L10n.T("s0298"),
+        [StatusCode.GameUnavailable] = L10n.T("s0299"), [StatusCode.PolicyInstallFailed] = L10n.T("s0300"),
+        [StatusCode.WorkerStartFailed] = L10n.T("s0301"), [StatusCode.HandshakeTimeout] = L10n.T("s0302"),
+        [StatusCode.HandshakeFailed] = L10n.T("s0303"), [StatusCode.HealthProbeFailed] = L10n.T("s0304"),
+        [StatusCode.WorkerCrashed] = L10n.T("s0305"), [StatusCode.PolicyRemoveFailed] = L10n.T("s0306"),
+        [StatusCode.WorkerStopFailed] = L10n.T("s0307"),
         [StatusCode.DriverConflict] = L10n.T("driver_conflict")
     };
     private static readonly Dictionary<ControlState, string> StateNames = new()
     {
-        [ControlState.NotRunning] = L10n.T("s0308"), [ControlState.LoggedOut] = L10n.T("s0309"),
-        [ControlState.LoggedIn] = L10n.T("s0310"), [ControlState.RepairRequired] = L10n.T("s0311"),
-        [ControlState.LogoutUnconfirmed] = L10n.T("s0312"), [ControlState.Connecting] = L10n.T("s0313"),
-        [ControlState.Connected] = L10n.T("s0314"), [ControlState.NetworkRestoreUnconfirmed] = L10n.T("s0315")
+        [ControlState.Idle] = L10n.T("s0308"), [ControlState.Authenticating] = L10n.T("s0309"),
+        [ControlState.PreparingNetwork] = L10n.T("s0310"), [ControlState.NeedsRepair] = L10n.T("s0311"),
+        [ControlState.Stopping] = L10n.T("s0312"), [ControlState.Handshaking] = L10n.T("s0313"),
+        [ControlState.Connected] = L10n.T("s0314"), [ControlState.Recovering] = L10n.T("s0315")
     };
 
     private static readonly Dictionary<LineageOwner, string> OwnerNames = new()
     {
-        [LineageOwner.None] = L10n.T("s0316"), [LineageOwner.TransientAttempt] = L10n.T("s0317"),
-        [LineageOwner.Connected] = L10n.T("s0318")
+        [LineageOwner.None] = L10n.T("s0316"), [LineageOwner.Self] = L10n.T("s0317"),
+        [LineageOwner.Other] = L10n.T("s0318")
     };
 
     private static readonly Dictionary<Reachability, string> InternetNames = new()
     {
-        [Reachability.NotChecked] = L10n.T("s0133"), [Reachability.Reachable] = L10n.T("s0319"),
-        [Reachability.RequiredUnreachable] = L10n.T("s0320")
+        [Reachability.Unknown] = L10n.T("s0133"), [Reachability.Reachable] = L10n.T("s0319"),
+        [Reachability.Unreachable] = L10n.T("s0320")
     };
     private static readonly Dictionary<string, string> InternalReasons = new(StringComparer.Ordinal)
     {

@@ -64,7 +64,7 @@ public static class StatusPresenter
         if (status is null) return NoStatus(context);
         // Another user's session returns before any target, error or telemetry is read, so none of
         // their details reach this presentation.
-        if (status.Owner == LineageOwner.OtherUser) return OtherUser(status, context);
+        if (status.Owner == LineageOwner.Other) return OtherUser(status, context);
 
         var kind = KindOf(status);
         var (headline, nextStep) = kind switch
@@ -137,33 +137,33 @@ public static class StatusPresenter
     {
         // OtherUser is checked before State, so another user's session never maps to a state-based
         // kind.
-        if (status.Owner == LineageOwner.OtherUser) return PresentationKind.OtherUser;
+        if (status.Owner == LineageOwner.Other) return PresentationKind.OtherUser;
         return status.State switch
         {
             ControlState.Idle => PresentationKind.Idle,
-            ControlState.PreflightOnly or ControlState.PreflightedInactive or ControlState.Starting
+            ControlState.Authenticating or ControlState.PreparingNetwork or ControlState.Handshaking
                 => PresentationKind.Starting,
-            ControlState.Accelerating
+            ControlState.Connected
                 => status.Conditions is { All: true } ? PresentationKind.Accelerating
                                                       : PresentationKind.ConnectedWithoutEvidence,
             ControlState.Stopping => PresentationKind.Stopping,
             ControlState.Recovering => PresentationKind.Recovering,
-            ControlState.RepairRequired => PresentationKind.NeedsRepair,
+            ControlState.NeedsRepair => PresentationKind.NeedsRepair,
             _ => PresentationKind.NoStatus,
         };
     }
 
     public static bool CanStartFrom(StatusSnapshot status) =>
-        status.State == ControlState.Idle && status.Owner != LineageOwner.OtherUser;
+        status.State == ControlState.Idle && status.Owner != LineageOwner.Other;
 
     /// <summary>
     /// Stop is allowed for the caller's own session unless idle or already stopping, or for an
     /// ownerless session stuck in RepairRequired.
     /// </summary>
     public static bool CanStopFrom(StatusSnapshot status) =>
-        (status.Owner == LineageOwner.Mine
+        (status.Owner == LineageOwner.Self
          && status.State is not ControlState.Idle and not ControlState.Stopping)
-        || (status.Owner == LineageOwner.None && status.State == ControlState.RepairRequired);
+        || (status.Owner == LineageOwner.None && status.State == ControlState.NeedsRepair);
 
     private static (PrimaryAction, string, bool, string) ActionFor(
         StatusSnapshot status, PresentationKind kind, PresentationContext context)
@@ -244,7 +244,7 @@ public static class StatusPresenter
             Action: PrimaryAction.None,
             ActionLabel: L10n.T("s0388"),
             ActionEnabled: false,
-            ActionHelp: ErrorText.Response(ResponseCode.PermissionDenied),
+            ActionHelp: ErrorText.Response(ResponseCode.OwnedByOtherUser),
             TrayText: Tray(L10n.T("s0407")));
 
     public static string ConnectionCheck(ControlConditions? conditions)

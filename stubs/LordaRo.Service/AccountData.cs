@@ -13,6 +13,12 @@ internal sealed class AccountData
     [JsonPropertyName("regions")]
     public List<Region> Regions { get; set; } = [];
 
+    /// <summary>
+    /// Issued tokens, held with the accounts, so a restarted service still accepts them.
+    /// </summary>
+    [JsonIgnore]
+    public Dictionary<string, (Account Account, DateTime Expires)> Tokens { get; } = new(StringComparer.Ordinal);
+
     internal static AccountData Load(string path) =>
         JsonSerializer.Deserialize<AccountData>(File.ReadAllBytes(path))
             ?? throw new InvalidDataException("The accounts file is empty.");

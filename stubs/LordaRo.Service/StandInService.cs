@@ -28,7 +28,6 @@ internal sealed class StandInService : IAsyncDisposable
     private readonly HashSet<PipeStream> open = [];
     private readonly HashSet<Channel<byte[]>> subscribers = [];
     private readonly Dictionary<Channel<byte[]>, bool> wantsTelemetry = [];
-    private readonly Dictionary<string, (AccountData.Account Account, DateTime Expires)> tokens = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> applied = new(StringComparer.Ordinal);
     private readonly Dictionary<string, Staged> staged = new(StringComparer.Ordinal);
     private readonly List<HistoryEntry> history = [];
@@ -319,14 +318,14 @@ internal sealed class StandInService : IAsyncDisposable
             return Refuse(ResponseCode.EmailVerificationRequired);
         }
         var token = Base64Url(RandomNumberGenerator.GetBytes(32));
-        tokens[token] = (account, DateTime.UtcNow + TokenLifetime);
+        data.Tokens[token] = (account, DateTime.UtcNow + TokenLifetime);
         return SignIn(token);
     }
 
     private (string? Result, ResponseCode? Error) TokenLogin(TokenLoginParams login)
     {
         var token = login.Token.Reveal();
-        return tokens.TryGetValue(token, out var held) && held.Expires > DateTime.UtcNow
+        return data.Tokens.TryGetValue(token, out var held) && held.Expires > DateTime.UtcNow
             ? SignIn(token) : Refuse(ResponseCode.InvalidCredentials);
     }
 
@@ -336,7 +335,7 @@ internal sealed class StandInService : IAsyncDisposable
         {
             return Refuse(ResponseCode.InvalidState);
         }
-        var (account, expires) = tokens[token];
+        var (account, expires) = data.Tokens[token];
         user = account;
         generation++;
         Changed();
@@ -533,9 +532,9 @@ internal sealed class StandInService : IAsyncDisposable
             return Refuse(ResponseCode.NotLoggedIn);
         }
         run++;
-        foreach (var token in tokens.Where(t => t.Value.Account == user).Select(t => t.Key).ToList())
+        foreach (var token in data.Tokens.Where(t => t.Value.Account == user).Select(t => t.Key).ToList())
         {
-            tokens.Remove(token);
+            data.Tokens.Remove(token);
         }
         user = null;
         generation++;

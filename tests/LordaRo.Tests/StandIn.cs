@@ -9,16 +9,18 @@ internal sealed class StandIn : IAsyncDisposable
     internal const string User = "demo";
     internal static readonly SecretString Password = new("demo-password");
 
+    private readonly AccountData data = AccountData.Load(Path.Combine(AppContext.BaseDirectory, "accounts.json"));
+
     private StandIn(string pipe)
     {
         Pipe = pipe;
-        Service = StandInService.Start(pipe, AccountData.Load(Path.Combine(AppContext.BaseDirectory, "accounts.json")), TextWriter.Null);
+        Service = StandInService.Start(pipe, data, TextWriter.Null);
         Client = new ControlClient(new ConnectOptions { PipeName = pipe });
     }
 
     internal string Pipe { get; }
 
-    internal StandInService Service { get; }
+    internal StandInService Service { get; private set; }
 
     internal ControlClient Client { get; }
 
@@ -40,6 +42,13 @@ internal sealed class StandIn : IAsyncDisposable
             await Task.Delay(50);
         }
         throw new TimeoutException("The stand-in never reached the state asked for.");
+    }
+
+    /// <summary>A new service instance on the same pipe, with the same accounts and tokens.</summary>
+    internal async Task RestartAsync()
+    {
+        await Service.DisposeAsync();
+        Service = StandInService.Start(Pipe, data, TextWriter.Null);
     }
 
     public ValueTask DisposeAsync() => Service.DisposeAsync();
