@@ -7,6 +7,37 @@ using Microsoft.UI.Xaml.Media;
 
 namespace LordaRo;
 
+/// <summary>
+/// The program's start: crash recording, the saved language, one instance, then the main window.
+/// </summary>
+public partial class App : Application
+{
+    public App()
+    {
+        InitializeComponent();
+        UnhandledException += (_, args) => CrashReport.Record(args.Exception, fatal: true);
+        TaskScheduler.UnobservedTaskException += (_, args) => CrashReport.Record(args.Exception, fatal: false);
+    }
+
+    protected override void OnLaunched(LaunchActivatedEventArgs args)
+    {
+        // A second launch brings the running one forward and ends.
+        if (TrayIcon.SignalRunningInstance())
+        {
+            Exit();
+            return;
+        }
+        // Texts are read from here on, so the language is set first.
+        L10n.Initialize(Settings.Load().Language);
+        CrashReport.MigrateLegacyReports();
+        PrivateBrowserProfile.CleanOrphans();
+        _ = AppTelemetry.ReportStartAsync();
+        var window = new MainWindow();
+        window.Closed += (_, _) => AppTelemetry.ReportExit();
+        window.Activate();
+    }
+}
+
 internal sealed class Settings
 {
     // A settings file is a few hundred bytes; reject an oversized one without reading it and

@@ -165,7 +165,7 @@ public sealed partial class MainWindow
                 var dialog = new ContentDialog
                 {
                     Title = L10n.T("s0009"),
-                    Content = (plan.Problem?.Display ?? Notice.Of("exit_unconfirmed", NoticeKind.Failure).Display) +
+                    Content = (plan.Problem?.Display ?? Notice.Of("exit_unconfirmed", NoticeKind.Error).Display) +
                         L10n.T("s0010"),
                     PrimaryButtonText = L10n.T("s0011"),
                     CloseButtonText = L10n.T("s0012"),
@@ -181,7 +181,7 @@ public sealed partial class MainWindow
 
             ExitApplication();
         }
-        catch (System.Exception) { FooterStatus.Text = Notice.Of("client_error", NoticeKind.Failure).Display; }
+        catch (System.Exception) { FooterStatus.Text = Notice.Of("client_error", NoticeKind.Error).Display; }
         finally
         {
             // After a successful exit `exiting` stays true and the controls stay disabled. Only a
@@ -457,7 +457,7 @@ public sealed partial class MainWindow
     {
         if (session.IsDisposed) return;
         try { await session.PurchaseAsync(true); }
-        catch (System.Exception) { SetLive(PaymentStatus, Notice.Of("client_error", NoticeKind.Failure).Display); }
+        catch (System.Exception) { SetLive(PaymentStatus, Notice.Of("client_error", NoticeKind.Error).Display); }
     }
 
     // The password boxes are cleared as soon as the dialog has closed.
@@ -697,7 +697,7 @@ public sealed partial class MainWindow
             L10n.F("s0052", mode),
             L10n.F("s0055", ErrorText.StateName(status.State),
                 status.LoggedIn ? L10n.T("s0053") : L10n.T("s0054")),
-            status.Owner == LineageOwner.External ? L10n.T("s0056") :
+            status.Owner == LineageOwner.Other ? L10n.T("s0056") :
                 StatusPresenter.ConnectionCheck(status.Conditions),
             L10n.F("s0057", ErrorText.InternetName(status.Internet))
         };
@@ -748,7 +748,7 @@ public sealed partial class MainWindow
     {
         RenderSession();
         try { await session.StartAsync(); }
-        catch (System.Exception) { SetLive(LoginStatus, Notice.Of("client_error", NoticeKind.Failure).Display); }
+        catch (System.Exception) { SetLive(LoginStatus, Notice.Of("client_error", NoticeKind.Error).Display); }
     }
 
     private void SetSessionCatalog(List<Game> loaded)
@@ -785,14 +785,14 @@ public sealed partial class MainWindow
             RenderGuidance();
             // Any account phase other than ready closes an open payment window, so it cannot
             // continue for a different or signed-out account.
-            if (session.Phase != AccountPhase.ReadyToAccelerate) payments?.CloseForAccountChange();
+            if (session.Phase != AccountPhase.LoggedIn) payments?.CloseForAccountChange();
             RenderAccount();
             RenderRoutes();
             RenderStatus(presentation);
             string state = session.Phase switch
             {
-                AccountPhase.ReadyToAccelerate => L10n.T("s0053"),
-                AccountPhase.NeedsAccountAction => L10n.T("s0054"),
+                AccountPhase.LoggedIn => L10n.T("s0053"),
+                AccountPhase.LoginRequired => L10n.T("s0054"),
                 AccountPhase.LoggingOut => L10n.T("s0065"),
                 _ => L10n.T("s0066")
             };
@@ -815,7 +815,7 @@ public sealed partial class MainWindow
         // is still pending, the Account page is showing, and the account is ready. It is queued
         // rather than run inline because it changes pages inside a render.
         if (!autoNavigatePending || autoNavigateQueued || page != Page.Account ||
-            session.Phase != AccountPhase.ReadyToAccelerate) return;
+            session.Phase != AccountPhase.LoggedIn) return;
         autoNavigateQueued = true;
         DispatcherQueue.TryEnqueue(() =>
         {
@@ -823,7 +823,7 @@ public sealed partial class MainWindow
             // Everything is rechecked when the callback runs. The user may have navigated away,
             // which clears autoNavigatePending, or the phase may have changed.
             if (autoNavigatePending && page == Page.Account &&
-                session.Phase == AccountPhase.ReadyToAccelerate && !lifetime.IsCancellationRequested)
+                session.Phase == AccountPhase.LoggedIn && !lifetime.IsCancellationRequested)
                 ShowLibrary(true);
         });
     }
@@ -840,7 +840,7 @@ public sealed partial class MainWindow
     private void RenderAccount()
     {
         var phase = session.Phase;
-        bool checking = phase is AccountPhase.Initializing or AccountPhase.Checking
+        bool checking = phase is AccountPhase.Starting or AccountPhase.Checking
             or AccountPhase.LoggingIn or AccountPhase.LoggingOut;
         AccountChecking.Visibility = checking ? Visibility.Visible : Visibility.Collapsed;
         AccountProgress.IsActive = checking;
@@ -851,19 +851,19 @@ public sealed partial class MainWindow
             _ => L10n.T("s0070")
         };
 
-        bool needsLogin = phase is AccountPhase.NeedsAccountAction or AccountPhase.LoggingIn;
+        bool needsLogin = phase is AccountPhase.LoginRequired or AccountPhase.LoggingIn;
         LoginForm.Visibility = needsLogin ? Visibility.Visible : Visibility.Collapsed;
         LoginButton.IsEnabled = LoginUsername.IsEnabled = LoginPassword.IsEnabled =
-            phase == AccountPhase.NeedsAccountAction;
+            phase == AccountPhase.LoginRequired;
         LoginRetryButton.Visibility = session.CanRetry && session.ServiceIssue is null
             ? Visibility.Visible : Visibility.Collapsed;
         SetLive(LoginStatus, needsLogin ? session.AccountNotice?.Display ?? "" : "");
         LoginStatus.Foreground = (Brush)Application.Current.Resources[
-            session.AccountNotice?.Kind == NoticeKind.Failure ? "ErrorBrush" : "MutedBrush"];
+            session.AccountNotice?.Kind == NoticeKind.Error ? "ErrorBrush" : "MutedBrush"];
 
-        AccountSummary.Visibility = phase == AccountPhase.ReadyToAccelerate ? Visibility.Visible : Visibility.Collapsed;
-        LogoutButton.IsEnabled = phase == AccountPhase.ReadyToAccelerate;
-        if (phase == AccountPhase.ReadyToAccelerate)
+        AccountSummary.Visibility = phase == AccountPhase.LoggedIn ? Visibility.Visible : Visibility.Collapsed;
+        LogoutButton.IsEnabled = phase == AccountPhase.LoggedIn;
+        if (phase == AccountPhase.LoggedIn)
         {
             string expiry = session.LoginExpiresAt is { } expiresAt
                 ? L10n.F("s0071", StatusPresenter.LocalTime(expiresAt))
@@ -871,7 +871,7 @@ public sealed partial class MainWindow
             SetLive(AccountSummaryText, expiry + (session.AccountNotice is { } notice
                 ? "\n" + notice.Display : ""));
         }
-        RenderMembership(phase == AccountPhase.ReadyToAccelerate);
+        RenderMembership(phase == AccountPhase.LoggedIn);
     }
 
     private void RenderMembership(bool loggedIn)
@@ -891,7 +891,7 @@ public sealed partial class MainWindow
 
     private void RenderRoutes()
     {
-        bool ready = session.Phase == AccountPhase.ReadyToAccelerate;
+        bool ready = session.Phase == AccountPhase.LoggedIn;
         // Item lists are rebuilt only when the session hands over a new collection instance. The
         // selection is reapplied on every render, so it follows the session's choice.
         if (!ReferenceEquals(shownRegions, session.ExitRegions))
@@ -929,7 +929,7 @@ public sealed partial class MainWindow
         AutomationProperties.SetName(AccelerateButton, presentation.ActionLabel);
         AutomationProperties.SetHelpText(AccelerateButton, presentation.ActionHelp);
         ToolTipService.SetToolTip(AccelerateButton, presentation.ActionHelp);
-        SetLive(CommandStatus, (presentation.Action == PrimaryAction.StartPurchase
+        SetLive(CommandStatus, (presentation.Action == PrimaryAction.Purchase
             ? session.PaymentNotice : session.CommandNotice)?.Display ?? "");
 
         SetLive(StatusHeadline, presentation.Headline);
@@ -993,7 +993,7 @@ public sealed partial class MainWindow
     // The password box is cleared after every attempt.
     private async Task LoginAsync()
     {
-        if (session.IsDisposed || session.Phase != AccountPhase.NeedsAccountAction) return;
+        if (session.IsDisposed || session.Phase != AccountPhase.LoginRequired) return;
         // The password is wrapped before the await. The box is cleared in finally after every
         // attempt, whether it succeeds, is rejected or throws.
         var secret = new SecretString(LoginPassword.Password);
@@ -1001,18 +1001,18 @@ public sealed partial class MainWindow
         {
             await session.LoginAsync(LoginUsername.Text, secret);
         }
-        catch (System.Exception) { SetLive(LoginStatus, Notice.Of("client_error", NoticeKind.Failure).Display); }
+        catch (System.Exception) { SetLive(LoginStatus, Notice.Of("client_error", NoticeKind.Error).Display); }
         finally { LoginPassword.Password = ""; }
     }
 
     private async void Logout_Click(object sender, RoutedEventArgs e)
     {
-        if (session.IsDisposed || session.Phase != AccountPhase.ReadyToAccelerate) return;
+        if (session.IsDisposed || session.Phase != AccountPhase.LoggedIn) return;
         var status = session.Status;
         // Signing out asks for confirmation only when this client owns a connection that is not
         // idle or stopped. A failed dialog counts as cancelled.
-        if (status is { Owner: LineageOwner.Client } &&
-            status.State is not (ControlState.Idle or ControlState.Stopped))
+        if (status is { Owner: LineageOwner.Self } &&
+            status.State is not ControlState.Idle)
         {
             var dialog = new ContentDialog
             {
@@ -1033,7 +1033,7 @@ public sealed partial class MainWindow
         {
             await session.LogoutAsync();
         }
-        catch (System.Exception) { SetLive(AccountSummaryText, Notice.Of("client_error", NoticeKind.Failure).Display); }
+        catch (System.Exception) { SetLive(AccountSummaryText, Notice.Of("client_error", NoticeKind.Error).Display); }
     }
 
     private async void Purchase_Click(object sender, RoutedEventArgs e)
@@ -1042,7 +1042,7 @@ public sealed partial class MainWindow
         // purchase.
         if (session.IsDisposed || payments?.TryActivate() == true) return;
         try { await session.PurchaseAsync(false); }
-        catch (System.Exception) { SetLive(PaymentStatus, Notice.Of("client_error", NoticeKind.Failure).Display); }
+        catch (System.Exception) { SetLive(PaymentStatus, Notice.Of("client_error", NoticeKind.Error).Display); }
     }
 
     private async void PurchaseInBrowser_Click(object sender, RoutedEventArgs e) => await PurchaseInBrowserAsync();
@@ -1051,7 +1051,7 @@ public sealed partial class MainWindow
     {
         if (session.IsDisposed) return;
         try { await session.RefreshMembershipAsync(); }
-        catch (System.Exception) { SetLive(MembershipStatusText, Notice.Of("client_error", NoticeKind.Failure).Display); }
+        catch (System.Exception) { SetLive(MembershipStatusText, Notice.Of("client_error", NoticeKind.Error).Display); }
     }
 
     private async void Retry_Session_Click(object sender, RoutedEventArgs e)
@@ -1063,7 +1063,7 @@ public sealed partial class MainWindow
     private async void RefreshRoutes_Click(object sender, RoutedEventArgs e)
     {
         try { await session.RefreshRoutesAsync(); }
-        catch (System.Exception) { SetLive(RouteStatus, Notice.Of("client_error", NoticeKind.Failure).Display); }
+        catch (System.Exception) { SetLive(RouteStatus, Notice.Of("client_error", NoticeKind.Error).Display); }
     }
 
     private void ExitRegion_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -1084,7 +1084,7 @@ public sealed partial class MainWindow
         {
             switch (session.Presentation.Action)
             {
-                case PrimaryAction.StartPurchase:
+                case PrimaryAction.Purchase:
                     // For StartPurchase, an open payment window is activated.
                     // StartAccelerationAsync is called only when there is none to activate.
                     if (payments?.TryActivate() != true) await session.StartAccelerationAsync();
@@ -1093,12 +1093,12 @@ public sealed partial class MainWindow
                     await session.StartAccelerationAsync();
                     break;
                 case PrimaryAction.Stop:
-                case PrimaryAction.StopLocalCleanupRequired:
+                case PrimaryAction.Repair:
                     await session.StopAccelerationAsync();
                     break;
             }
         }
-        catch (System.Exception) { SetLive(CommandStatus, Notice.Of("client_error", NoticeKind.Failure).Display); }
+        catch (System.Exception) { SetLive(CommandStatus, Notice.Of("client_error", NoticeKind.Error).Display); }
     }
 
     private void ResetDiagnosticsState()
@@ -1123,14 +1123,14 @@ public sealed partial class MainWindow
             if (version != exportVersion || !connectionVisible) return;
             if (result.Json is null)
             {
-                SetLive(DiagnosticsStatus, result.Problem?.Display ?? Notice.Of("client_error", NoticeKind.Failure).Display);
+                SetLive(DiagnosticsStatus, result.Problem?.Display ?? Notice.Of("client_error", NoticeKind.Error).Display);
                 return;
             }
             string? password = await ReportPasswordAsync(true);
             if (version != exportVersion || !connectionVisible) return;
             if (password is null)
             {
-                SetLive(DiagnosticsStatus, Notice.Of("export_cancelled", NoticeKind.Cancelled).Text);
+                SetLive(DiagnosticsStatus, Notice.Of("export_cancelled", NoticeKind.Info).Text);
                 return;
             }
             // Encryption runs off the UI thread. The encrypted bytes are produced before a file is
@@ -1148,7 +1148,7 @@ public sealed partial class MainWindow
             if (version != exportVersion || !connectionVisible) return;
             if (file is null)
             {
-                SetLive(DiagnosticsStatus, Notice.Of("export_cancelled", NoticeKind.Cancelled).Text);
+                SetLive(DiagnosticsStatus, Notice.Of("export_cancelled", NoticeKind.Info).Text);
                 return;
             }
             await FileIO.WriteBytesAsync(file, protectedData);
@@ -1162,7 +1162,7 @@ public sealed partial class MainWindow
         catch (System.Exception)
         {
             if (version == exportVersion)
-                SetLive(DiagnosticsStatus, Notice.Of("export_write_failed", NoticeKind.Failure).Display);
+                SetLive(DiagnosticsStatus, Notice.Of("export_write_failed", NoticeKind.Error).Display);
         }
         finally
         {

@@ -1,0 +1,11 @@
+namespace LordaRo;
+
+/// <summary>The main window's pages.</summary>
+internal enum Page
+{
+    Account,
+    Library,
+    Favorites,
+    Connection,
+    Help,
+}
