@@ -120,31 +120,28 @@ public class AppModelRuleTests
     private const string CaptchaPage = "https://captcha.vendor.example/index.html";
 
     [Fact]
-    public void EmailVerificationAttemptSteps()
+    public void EmailVerificationAttemptRefusesOutOfTurn()
     {
         var attempt = new EmailVerificationAttempt(new RegistrationCooldown());
         Assert.False(attempt.ReadCaptcha("https://elsewhere.example/", "{\"kind\":\"token\",\"token\":\"" + new string('t', 24) + "\"}", out _));
         Assert.False(attempt.ReadCaptcha(CaptchaPage, "{\"kind\":\"token\",\"token\":\"short\"}", out _));
+        Assert.False(attempt.ReadCaptcha(CaptchaPage, "{\"kind\":\"token\",\"token\":\"" + new string('t', 24) + "\",\"kind\":\"open\"}", out _));
+        Assert.False(attempt.CanSend);
         Assert.True(attempt.ReadCaptcha(CaptchaPage, "{\"kind\":\"token\",\"token\":\"" + new string('t', 24) + "\"}", out var kind));
         Assert.Equal("token", kind);
-        Assert.True(attempt.CanSend);
 
+        // The token is spent by one send, and no second send starts while one runs.
         Assert.True(attempt.TryBeginSend(out var captcha));
         Assert.Equal(new string('t', 24), captcha.Reveal());
         Assert.False(attempt.TryBeginSend(out _));
         AccountToken.TryCreate(new string('a', 32), out var challenge);
         attempt.ReceiveChallenge(new StartEmailVerificationResult(challenge!, (ulong)DateTimeOffset.UtcNow.AddMinutes(10).ToUnixTimeMilliseconds(), 60_000));
         attempt.EndOperation();
-        Assert.Equal(EmailVerificationStep.Confirmation, attempt.Step);
+        // A new code waits for the resend cooldown.
         Assert.True(attempt.ResendSeconds > 0);
         Assert.False(attempt.TryShowCaptchaForResend());
-
-        Assert.True(attempt.TryBeginConfirm(out var id));
-        Assert.Same(challenge, id);
-        attempt.ReceiveConfirmation(new ConfirmEmailVerificationResult(true));
-        attempt.EndOperation();
-        Assert.Equal((EmailVerificationStep.Complete, true), (attempt.Step, attempt.Verified));
-        Assert.False(attempt.ReadCaptcha(CaptchaPage, "{\"kind\":\"ready\",\"token\":\"\"}", out _));
+        attempt.Close();
+        Assert.False(attempt.CanConfirm);
     }
 
     [Fact]

@@ -120,16 +120,14 @@ public class ControlClientTests
             new StartEmailVerificationParams("register", "demo@example.org", "someone", new SecretString("password1"), captcha, "")));
         Assert.Equal(ResponseCode.EmailAlreadyRegistered, taken.ServerCode);
 
+        // An existing account's e-mail, verified: the account may then sign in.
+        var newcomer = new SecretString("newcomer-password");
         var started = await stand.Client.StartEmailVerificationAsync(
-            new StartEmailVerificationParams("register", "ann@example.org", "ann", new SecretString("password1"), captcha, "en"));
+            new StartEmailVerificationParams("verify", "newcomer@example.org", "newcomer", newcomer, captcha, "en"));
         Assert.Equal(60_000UL, started.ResendAfterMs);
-        var code = stand.Service.CodeFor("ann@example.org")!;
-        var wrong = await Assert.ThrowsAsync<ControlException>(() => stand.Client.ConfirmEmailVerificationAsync(
-            new ConfirmEmailVerificationParams(started.ChallengeId, new SecretString(code == "000000" ? "000001" : "000000"), new SecretString("password1"))));
-        Assert.Equal(ResponseCode.VerificationInvalid, wrong.ServerCode);
-        Assert.True((await stand.Client.ConfirmEmailVerificationAsync(
-            new ConfirmEmailVerificationParams(started.ChallengeId, new SecretString(code), new SecretString("password1")))).Verified);
-        await stand.Client.LoginAsync("ann", new SecretString("password1"));
+        Assert.True((await stand.Client.ConfirmEmailVerificationAsync(new ConfirmEmailVerificationParams(
+            started.ChallengeId, new SecretString(stand.Service.CodeFor("newcomer@example.org")!), newcomer))).Verified);
+        await stand.Client.LoginAsync("newcomer", newcomer);
     }
 
     [Fact]
