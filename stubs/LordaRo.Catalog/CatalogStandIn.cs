@@ -45,6 +45,9 @@ internal sealed class CatalogStandIn : IAsyncDisposable
                 return;
             }
             using var response = context.Response;
+            // One request a connection: a kept-alive connection the listener drops may otherwise
+            // be reused by the client.
+            response.KeepAlive = false;
             var request = context.Request;
             if (request.HttpMethod == "GET" && request.Url?.AbsolutePath == "/api/catalog")
             {
