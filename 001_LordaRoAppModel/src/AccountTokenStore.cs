@@ -40,7 +40,8 @@ public sealed class AccountTokenStore
     {
         try
         {
-            var bytes = PrivateUserFile.ReadOrMigrate(path, Path.ChangeExtension(path, ".txt"), Purpose, Limit);
+            // There is no older plain file to migrate, so the file stands as its own legacy path.
+            var bytes = PrivateUserFile.ReadOrMigrate(path, path, Purpose, Limit);
             return AccountToken.TryCreate(Encoding.UTF8.GetString(bytes), out var token) ? token : null;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or CryptographicException or InvalidDataException)

@@ -210,8 +210,16 @@ internal sealed class StandInService : IAsyncDisposable
         {
             await SendAsync(connection, first).ConfigureAwait(false);
             // The client sends nothing more: a read that ends means it has gone.
-            var watch = connection.ReceiveFrameAsync(1, closed.Token)
-                .ContinueWith(_ => closed.Cancel(), TaskScheduler.Default);
+            _ = connection.ReceiveFrameAsync(1, closed.Token).ContinueWith(_ =>
+            {
+                try
+                {
+                    closed.Cancel();
+                }
+                catch (ObjectDisposedException)
+                {
+                }
+            }, TaskScheduler.Default);
             await foreach (var frame in channel.Reader.ReadAllAsync(closed.Token).ConfigureAwait(false))
             {
                 await SendAsync(connection, frame).ConfigureAwait(false);
