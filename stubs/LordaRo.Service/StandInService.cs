@@ -640,7 +640,7 @@ internal sealed class StandInService : IAsyncDisposable
         var challenge = ControlProtocol.NewId();
         var code = RandomNumberGenerator.GetInt32(1_000_000).ToString("D6");
         var expires = DateTime.UtcNow + ChallengeLifetime;
-        staged[challenge] = new Staged(parameters.Purpose, parameters.Email, parameters.Username, parameters.Password.Reveal(), code, expires);
+        staged[challenge] = new Staged(parameters.Email, parameters.Username, parameters.Password.Reveal(), code, expires);
         log.WriteLine($"e-mail to {parameters.Email}: verification code {code}");
         return (Wire.Json(json =>
         {
@@ -800,5 +800,5 @@ internal sealed class StandInService : IAsyncDisposable
     private static string Base64Url(byte[] bytes) =>
         Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
-    private sealed record Staged(string Purpose, string Email, string Username, string Password, string Code, DateTime Expires);
+    private sealed record Staged(string Email, string Username, string Password, string Code, DateTime Expires);
 }
