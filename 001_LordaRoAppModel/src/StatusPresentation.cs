@@ -158,7 +158,7 @@ public static class StatusPresenter
 
     /// <summary>
     /// Stop is allowed for the caller's own session unless idle or already stopping, or for an
-    /// ownerless session stuck in RepairRequired.
+    /// ownerless session stuck in NeedsRepair.
     /// </summary>
     public static bool CanStopFrom(StatusSnapshot status) =>
         (status.Owner == LineageOwner.Self

@@ -1010,7 +1010,7 @@ public sealed partial class MainWindow
         if (session.IsDisposed || session.Phase != AccountPhase.LoggedIn) return;
         var status = session.Status;
         // Signing out asks for confirmation only when this client owns a connection that is not
-        // idle or stopped. A failed dialog counts as cancelled.
+        // idle. A failed dialog counts as cancelled.
         if (status is { Owner: LineageOwner.Self } &&
             status.State is not ControlState.Idle)
         {
@@ -1085,7 +1085,7 @@ public sealed partial class MainWindow
             switch (session.Presentation.Action)
             {
                 case PrimaryAction.Purchase:
-                    // For StartPurchase, an open payment window is activated.
+                    // For Purchase, an open payment window is activated.
                     // StartAccelerationAsync is called only when there is none to activate.
                     if (payments?.TryActivate() != true) await session.StartAccelerationAsync();
                     break;

@@ -5,6 +5,7 @@
 // Usage: LordaRo.ProcessInspect -list | -pid N -created-ticks T
 using System.Globalization;
 using System.Net;
+using System.Text;
 using System.Text.Json;
 
 const int ProcessLimit = 1024;
@@ -91,8 +92,8 @@ static (uint Pid, ulong Ticks, string CreatedAt, string Name)? Describe(uint pid
         var boot = long.Parse(File.ReadLines("/proc/stat").First(line => line.StartsWith("btime ", StringComparison.Ordinal))[6..], CultureInfo.InvariantCulture);
         var createdAt = DateTimeOffset.FromUnixTimeSeconds(boot).UtcDateTime.AddSeconds((double)ticks / TicksPerSecond);
         // A Windows image name holds none of these; a Linux command name may.
-        var name = new string(File.ReadAllText(Path.Combine(folder, "comm")).TrimEnd('\n')
-            .Select(c => c is '/' or '\\' or ':' || char.IsControl(c) ? '_' : c).ToArray());
+        var name = string.Concat(File.ReadAllText(Path.Combine(folder, "comm")).TrimEnd('\n').EnumerateRunes()
+            .Select(r => r.Value is '/' or '\\' or ':' || Rune.GetUnicodeCategory(r) is UnicodeCategory.Control or UnicodeCategory.Format ? "_" : r.ToString()));
         return (pid, ticks, Timestamp(createdAt), name is "" or "." or ".." ? "_" : name);
     }
     catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or FormatException or IndexOutOfRangeException)

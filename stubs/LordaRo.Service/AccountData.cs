@@ -19,9 +19,38 @@ internal sealed class AccountData
     [JsonIgnore]
     public Dictionary<string, (Account Account, DateTime Expires)> Tokens { get; } = new(StringComparer.Ordinal);
 
-    internal static AccountData Load(string path) =>
-        JsonSerializer.Deserialize<AccountData>(File.ReadAllBytes(path))
+    /// <summary>The file that keeps <see cref="Tokens"/> for the program's next run, if any.</summary>
+    [JsonIgnore]
+    public string? TokensPath { get; private set; }
+
+    internal static AccountData Load(string path, string? tokensPath = null)
+    {
+        var data = JsonSerializer.Deserialize<AccountData>(File.ReadAllBytes(path))
             ?? throw new InvalidDataException("The accounts file is empty.");
+        data.TokensPath = tokensPath;
+        if (File.Exists(tokensPath))
+        {
+            foreach (var (token, held) in JsonSerializer.Deserialize<Dictionary<string, HeldToken>>(File.ReadAllBytes(tokensPath))!)
+            {
+                if (data.Accounts.Find(a => a.Uid == held.Uid) is { } account)
+                {
+                    data.Tokens[token] = (account, held.Expires);
+                }
+            }
+        }
+        return data;
+    }
+
+    internal void SaveTokens()
+    {
+        if (TokensPath is not null)
+        {
+            File.WriteAllBytes(TokensPath, JsonSerializer.SerializeToUtf8Bytes(
+                Tokens.ToDictionary(t => t.Key, t => new HeldToken(t.Value.Account.Uid, t.Value.Expires))));
+        }
+    }
+
+    internal sealed record HeldToken(string Uid, DateTime Expires);
 
     internal sealed class Account
     {

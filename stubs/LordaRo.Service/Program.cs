@@ -1,5 +1,6 @@
 // Stand-in for the LordaRo Windows service (not the product): serves the control pipe until
-// Ctrl+C. Usage: LordaRo.Service [--pipe NAME] [--accounts FILE]
+// Ctrl+C, keeping issued tokens in FILE's ".tokens.json" for its next run.
+// Usage: LordaRo.Service [--pipe NAME] [--accounts FILE]
 using LordaRo.Control;
 using LordaRo.Service;
 
@@ -15,7 +16,7 @@ for (var i = 0; i + 1 < args.Length; i += 2)
     }
 }
 
-await using var service = StandInService.Start(pipe, AccountData.Load(accounts), Console.Out);
+await using var service = StandInService.Start(pipe, AccountData.Load(accounts, Path.ChangeExtension(accounts, ".tokens.json")), Console.Out);
 Console.WriteLine($"LordaRo stand-in service on pipe {pipe}, instance {service.InstanceId}");
 var stop = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };

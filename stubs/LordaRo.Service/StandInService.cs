@@ -327,6 +327,7 @@ internal sealed class StandInService : IAsyncDisposable
         }
         var token = Base64Url(RandomNumberGenerator.GetBytes(32));
         data.Tokens[token] = (account, DateTime.UtcNow + TokenLifetime);
+        data.SaveTokens();
         return SignIn(token);
     }
 
@@ -544,6 +545,7 @@ internal sealed class StandInService : IAsyncDisposable
         {
             data.Tokens.Remove(token);
         }
+        data.SaveTokens();
         user = null;
         generation++;
         ToIdle();

@@ -28,7 +28,7 @@ internal sealed class NamedPipeConnection : IDisposable
             await pipe.ConnectAsync(ConnectWaitMilliseconds, cancellation).ConfigureAwait(false);
             return new NamedPipeConnection(pipe);
         }
-        catch (Exception exception) when (exception is System.TimeoutException or IOException)
+        catch (Exception exception) when (exception is System.TimeoutException or IOException or UnauthorizedAccessException)
         {
             pipe.Dispose();
             throw new ControlException(Unreachable());

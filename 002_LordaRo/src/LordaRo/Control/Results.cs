@@ -106,8 +106,9 @@ public sealed record PayTicketResult(
 public sealed record RegistrationConfigResult(string Provider, string SiteKey, string Origin);
 
 /// <summary>
-/// Reply payload for `start_email_verification`: the challenge to confirm, when it expires and
-/// when a new code may be asked for, both in milliseconds since the UNIX epoch.
+/// Reply payload for `start_email_verification`: the challenge to confirm, when it expires in
+/// milliseconds since the UNIX epoch, and how many milliseconds to wait before a new code may be
+/// asked for.
 /// </summary>
 public sealed record StartEmailVerificationResult(AccountToken ChallengeId, ulong ExpiresAtMs, ulong ResendAfterMs);
 
