@@ -90,7 +90,7 @@ public sealed partial class MainWindow
         InitializeLifecycle();
         VisibilityChanged += (_, args) => OnWindowVisibility(args.Visible);
         AppWindow.Changed += AppWindow_Changed;
-        UpdateNavigation(AccountNav);
+        ShowAccount(false);
     }
 
     /// <summary>
@@ -742,6 +742,9 @@ public sealed partial class MainWindow
         countdown.Interval = TimeSpan.FromSeconds(1);
         countdown.Tick += delegate { RenderStream(); };
         DiagnosticsNotice.Text = DiagnosticsExport.Disclosure;
+        PrivacyCollect.Text = L10n.T("privacy.collect");
+        PrivacyOptOut.Text = L10n.T("privacy.opt_out");
+        PrivacyExport.Text = L10n.T("privacy.export");
     }
 
     private async void StartSession()
@@ -871,6 +874,10 @@ public sealed partial class MainWindow
             SetLive(AccountSummaryText, expiry + (session.AccountNotice is { } notice
                 ? "\n" + notice.Display : ""));
         }
+        // sessionRendering is true here, so this assignment does not echo back into
+        // SetTelemetryAsync.
+        TelemetryToggle.IsOn = session.TelemetryEnabled == true;
+        TelemetryToggle.IsEnabled = session.TelemetryEnabled is not null;
         RenderMembership(phase == AccountPhase.LoggedIn);
     }
 
@@ -1052,6 +1059,17 @@ public sealed partial class MainWindow
         if (session.IsDisposed) return;
         try { await session.RefreshMembershipAsync(); }
         catch (System.Exception) { SetLive(MembershipStatusText, Notice.Of("client_error", NoticeKind.Error).Display); }
+    }
+
+    private async void Telemetry_Toggled(object sender, RoutedEventArgs e)
+    {
+        if (sessionRendering || session.IsDisposed) return;
+        try
+        {
+            if (!await session.SetTelemetryAsync(TelemetryToggle.IsOn))
+                SetLive(AccountSummaryText, Notice.Of("client_error", NoticeKind.Error).Display);
+        }
+        catch (System.Exception) { SetLive(AccountSummaryText, Notice.Of("client_error", NoticeKind.Error).Display); }
     }
 
     private async void Retry_Session_Click(object sender, RoutedEventArgs e)

@@ -90,4 +90,15 @@ public sealed class GameLibraryTests : IAsyncDisposable
         Assert.Equal(kept.Favorites, loaded.Favorites);
         Assert.Equal(kept.Regions, loaded.Regions);
     }
+
+    [Fact]
+    public async Task ArtworkGoesToEachListedTitleAndNoSeries()
+    {
+        var artwork = LocalLibrary.LoadArtwork(await Start().ListAsync(CancellationToken.None));
+        Assert.Equal(["old-frontier", "sky-arena"], artwork.Keys.Order());
+        foreach (var (game, bytes) in artwork)
+        {
+            Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Assets", "Games", game + ".png")), bytes);
+        }
+    }
 }
