@@ -94,7 +94,7 @@ public static class CatalogText
         ["新加坡"] = "sg", ["Singapore"] = "sg",
         ["首尔"] = "kr", ["首爾"] = "kr", ["Seoul"] = "kr",
         ["美国"] = "us", ["美國"] = "us", ["United States"] = "us",
-        ["日本"] = "japan", ["Japan"] = "japan",
+        ["日本"] = "tyo", ["Japan"] = "tyo",
     };
 
     public static string Game(string id, string source) => Localize("game." + id, source);

@@ -150,6 +150,7 @@ public class AppModelRuleTests
         Assert.Equal("route.tyo 2", CatalogText.Route("jp-2", "Tokyo 2"));
         Assert.Equal("route.hk 3", CatalogText.Route("hk-3", "Hong Kong-3"));
         Assert.Equal("route.tyo", CatalogText.Route("jp", "jp"));
+        Assert.Equal("route.tyo", CatalogText.Route("jp", "Japan"));
         Assert.Equal("Tokyo 2024", CatalogText.Route("t", "Tokyo 2024"));
         Assert.Equal("Somewhere 1", CatalogText.Route("x", "Somewhere 1"));
     }
