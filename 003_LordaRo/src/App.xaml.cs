@@ -126,8 +126,9 @@ internal sealed class TrayIcon : IDisposable
             Instance = instance,
             ClassName = WindowClass,
         };
-        // Error 1410 is ERROR_CLASS_ALREADY_EXISTS, so a class left registered by an earlier
-        // TrayIcon in this process is reused rather than treated as a failure.
+        // Error 1410 is ERROR_CLASS_ALREADY_EXISTS: the class is still registered while another
+        // TrayIcon's window lives, and is reused rather than treated as a failure. Dispose
+        // unregisters it, so a later TrayIcon registers its own procedure.
         if (NativeTray.RegisterClassEx(ref classInfo) == 0 && Marshal.GetLastPInvokeError() != 1410)
             throw new System.ComponentModel.Win32Exception();
         // WS_EX_TOOLWINDOW with WS_POPUP and zero size gives a hidden window that only receives
@@ -183,6 +184,7 @@ internal sealed class TrayIcon : IDisposable
         if (icon != nint.Zero) NativeTray.DestroyIcon(icon);
         icon = nint.Zero;
         NativeTray.DestroyWindow(window);
+        NativeTray.UnregisterClass(WindowClass, NativeTray.GetModuleHandle(null));
     }
 
     bool Add()

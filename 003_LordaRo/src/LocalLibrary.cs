@@ -136,11 +136,13 @@ namespace LordaRo
                     }
                     catch (IOException) { }
                     catch (UnauthorizedAccessException) { }
+                    catch (InvalidDataException) { }
                 }
             }
             catch (Exception exception) when (exception is IOException or
                 UnauthorizedAccessException or JsonException or
-                InvalidOperationException or KeyNotFoundException or FormatException)
+                InvalidOperationException or KeyNotFoundException or FormatException or
+                InvalidDataException)
             { artwork.Clear(); }
             return artwork;
         }

@@ -827,7 +827,7 @@ public sealed partial class MainWindow
             // which clears autoNavigatePending, or the phase may have changed.
             if (autoNavigatePending && page == Page.Account &&
                 session.Phase == AccountPhase.LoggedIn && !lifetime.IsCancellationRequested)
-                ShowLibrary(true);
+                ShowLibrary(false);
         });
     }
 
@@ -1075,7 +1075,11 @@ public sealed partial class MainWindow
     private async void Retry_Session_Click(object sender, RoutedEventArgs e)
     {
         try { await session.RetryAsync(); }
-        catch (System.Exception) { }
+        catch (System.Exception)
+        {
+            SetLive(sender == ServiceRetryButton ? ServiceGuidanceText : LoginStatus,
+                Notice.Of("client_error", NoticeKind.Error).Display);
+        }
     }
 
     private async void RefreshRoutes_Click(object sender, RoutedEventArgs e)

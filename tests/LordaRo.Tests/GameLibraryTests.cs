@@ -94,11 +94,24 @@ public sealed class GameLibraryTests : IAsyncDisposable
     [Fact]
     public async Task ArtworkGoesToEachListedTitleAndNoSeries()
     {
-        var artwork = LocalLibrary.LoadArtwork(await Start().ListAsync(CancellationToken.None));
+        var games = await Start().ListAsync(CancellationToken.None);
+        var artwork = LocalLibrary.LoadArtwork(games);
         Assert.Equal(["old-frontier", "sky-arena"], artwork.Keys.Order());
         foreach (var (game, bytes) in artwork)
         {
             Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Assets", "Games", game + ".png")), bytes);
+        }
+
+        // A file above the 4 MiB limit is skipped; the other titles keep their artwork.
+        var path = Path.Combine(AppContext.BaseDirectory, "Assets", "Games", "sky-arena.png");
+        File.WriteAllBytes(path, new byte[5 * 1024 * 1024]);
+        try
+        {
+            Assert.Equal(["old-frontier"], LocalLibrary.LoadArtwork(games).Keys);
+        }
+        finally
+        {
+            File.WriteAllBytes(path, artwork["sky-arena"]);
         }
     }
 }
