@@ -48,8 +48,8 @@ public class ControlCodecTests
     [Fact]
     public void DecodeRequestNamesTheCodeAndTheLayer()
     {
-        Assert.Equal(SlotKind.First, ControlCodec.DecodeRequest(Array.Empty<byte>()).Layer);
-        Assert.Equal(SlotKind.FirstAlt, ControlCodec.DecodeRequest(Utf8("{'version':2,")).Layer);
+        Assert.Equal(RejectionLayer.Size, ControlCodec.DecodeRequest(Array.Empty<byte>()).Layer);
+        Assert.Equal(RejectionLayer.Syntax, ControlCodec.DecodeRequest(Utf8("{'version':2,")).Layer);
 
         var version = ControlCodec.DecodeRequest(Utf8($"{{'version':3,'request_id':'{Id}','method':'GetStatus','params':{{}}}}"));
         Assert.Equal(ResponseCode.UnsupportedVersion, version.Code);
@@ -57,11 +57,11 @@ public class ControlCodecTests
         var method = ControlCodec.DecodeRequest(Utf8($"{{'version':2,'request_id':'{Id}','method':'Reboot','params':{{}}}}"));
         Assert.Equal((ResponseCode.UnsupportedMethod, Id), (method.Code, method.EchoId));
 
-        // An unsafe username breaks a value rule only (SecondAlt); a missing key breaks the shape.
+        // An unsafe username breaks a value rule only (Semantic); a missing key breaks the shape.
         var rule = ControlCodec.DecodeRequest(Utf8($"{{'version':2,'request_id':'{Id}','method':'Login','params':{{'mode':'password','username':'a\\u0007b','password':'x'}}}}"));
-        Assert.Equal((false, ResponseCode.InvalidRequest, SlotKind.SecondAlt), (rule.Ok, rule.Code, rule.Layer));
+        Assert.Equal((false, ResponseCode.InvalidRequest, RejectionLayer.Semantic), (rule.Ok, rule.Code, rule.Layer));
         var shape = ControlCodec.DecodeRequest(Utf8($"{{'version':2,'request_id':'{Id}','method':'Login','params':{{'mode':'password','username':'ann'}}}}"));
-        Assert.Equal(SlotKind.Second, shape.Layer);
+        Assert.Equal(RejectionLayer.Shape, shape.Layer);
     }
 
     internal const string Snapshot = "{'instance_id':'" + Id + "','generation':1,'sequence':2,'state':'idle'," +
@@ -78,12 +78,12 @@ public class ControlCodecTests
         var error = ControlCodec.DecodeResponse(ControlMethod.Login, Utf8("{'version':2,'request_id':null,'ok':false,'error':'invalid_credentials'}"));
         Assert.Equal((null, ResponseCode.InvalidCredentials), (error.RequestId, error.Error));
 
-        Assert.Equal(SlotKind.First, Assert.Throws<InvalidResponseException>(() => ControlCodec.DecodeResponse(ControlMethod.GetStatus, new byte[65_537])).Layer);
-        Assert.Equal(SlotKind.FirstAlt, Assert.Throws<InvalidResponseException>(() => ControlCodec.DecodeResponse(ControlMethod.GetStatus, Utf8("{'version':2,'version':2}"))).Layer);
+        Assert.Equal(RejectionLayer.Size, Assert.Throws<InvalidResponseException>(() => ControlCodec.DecodeResponse(ControlMethod.GetStatus, new byte[65_537])).Layer);
+        Assert.Equal(RejectionLayer.Syntax, Assert.Throws<InvalidResponseException>(() => ControlCodec.DecodeResponse(ControlMethod.GetStatus, Utf8("{'version':2,'version':2}"))).Layer);
         // A region list with an extra key is a shape error; with a repeated id it breaks a value rule.
-        Assert.Equal(SlotKind.Second, Assert.Throws<InvalidResponseException>(() => ControlCodec.DecodeResponse(ControlMethod.ListRegions,
+        Assert.Equal(RejectionLayer.Shape, Assert.Throws<InvalidResponseException>(() => ControlCodec.DecodeResponse(ControlMethod.ListRegions,
             Utf8($"{{'version':2,'request_id':'{Id}','ok':true,'result':{{'regions':[],'truncated':false,'more':1}}}}"))).Layer);
-        Assert.Equal(SlotKind.SecondAlt, Assert.Throws<InvalidResponseException>(() => ControlCodec.DecodeResponse(ControlMethod.ListRegions,
+        Assert.Equal(RejectionLayer.Semantic, Assert.Throws<InvalidResponseException>(() => ControlCodec.DecodeResponse(ControlMethod.ListRegions,
             Utf8($"{{'version':2,'request_id':'{Id}','ok':true,'result':{{'regions':[{{'id':'eu','name':'EU'}},{{'id':'eu','name':'EU'}}],'truncated':false}}}}"))).Layer);
     }
 
@@ -94,9 +94,9 @@ public class ControlCodecTests
         Assert.True(status.Resync);
         Assert.Equal(new HeartbeatEvent(3, 4), ControlCodec.DecodeEvent(Utf8("{'version':2,'event':'heartbeat','generation':3,'sequence':4}")));
 
-        Assert.Equal(SlotKind.Second, Assert.Throws<InvalidResponseException>(() => ControlCodec.DecodeEvent(Utf8("{'version':2,'event':'ping'}"))).Layer);
+        Assert.Equal(RejectionLayer.Shape, Assert.Throws<InvalidResponseException>(() => ControlCodec.DecodeEvent(Utf8("{'version':2,'event':'ping'}"))).Layer);
         // A well-shaped timestamp that is no date breaks a value rule.
         var month13 = Snapshot.Replace("2026-01-02", "2026-13-02");
-        Assert.Equal(SlotKind.SecondAlt, Assert.Throws<InvalidResponseException>(() => ControlCodec.DecodeEvent(Utf8($"{{'version':2,'event':'status','resync':false,'status':{month13}}}"))).Layer);
+        Assert.Equal(RejectionLayer.Semantic, Assert.Throws<InvalidResponseException>(() => ControlCodec.DecodeEvent(Utf8($"{{'version':2,'event':'status','resync':false,'status':{month13}}}"))).Layer);
     }
 }

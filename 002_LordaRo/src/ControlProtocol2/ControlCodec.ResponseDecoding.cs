@@ -17,25 +17,25 @@ internal static partial class ControlCodec
     }
 
     /// <summary>
-    /// Replies and events are limited to 64 KiB. Empty or oversized bodies report First, and
-    /// malformed JSON reports FirstAlt.
+    /// Replies and events are limited to 64 KiB. Empty or oversized bodies report Size, and
+    /// malformed JSON reports Syntax.
     /// </summary>
     private static JsonValue ParseDocument(ReadOnlySpan<byte> body)
     {
         if (body.Length == 0 || body.Length > 65_536)
         {
-            throw new InvalidResponseException(SlotKind.First);
+            throw new InvalidResponseException(RejectionLayer.Size);
         }
         if (!JsonParser.TryParse(body, out var root))
         {
-            throw new InvalidResponseException(SlotKind.FirstAlt);
+            throw new InvalidResponseException(RejectionLayer.Syntax);
         }
         return root;
     }
 
     /// <summary>
-    /// A production failure is re-run schema-only. If that also fails the error is shape (Second),
-    /// otherwise it is semantic (SecondAlt). The result of the second pass is always discarded.
+    /// A production failure is re-run schema-only. If that also fails the error is shape (Shape),
+    /// otherwise it is semantic (Semantic). The result of the second pass is always discarded.
     /// </summary>
     private static T DecodeWithFallback<T>(JsonValue document, Func<ResponseReader, T> decode)
     {
@@ -51,9 +51,9 @@ internal static partial class ControlCodec
             }
             catch (ParseFailure)
             {
-                throw new InvalidResponseException(SlotKind.Second);
+                throw new InvalidResponseException(RejectionLayer.Shape);
             }
-            throw new InvalidResponseException(SlotKind.SecondAlt);
+            throw new InvalidResponseException(RejectionLayer.Semantic);
         }
     }
 
@@ -68,7 +68,7 @@ internal static partial class ControlCodec
             reader.ReadObjectWithFields(root, SchemaFields.ErrorResponseFields);
             // An error reply may carry a null request_id, for example when the service could not
             // read the id.
-            return new ControlResponse(members["request_id"].Kind == Level.Fourth ? null : reader.ReadHexId(members["request_id"]), null, (ResponseCode)reader.ReadEnumIndex(members["error"], ControlWire.ResponseCodes));
+            return new ControlResponse(members["request_id"].Kind == JsonKind.Null ? null : reader.ReadHexId(members["request_id"]), null, (ResponseCode)reader.ReadEnumIndex(members["error"], ControlWire.ResponseCodes));
         }
 
         reader.ReadObjectWithFields(root, SchemaFields.OkResponseFields);

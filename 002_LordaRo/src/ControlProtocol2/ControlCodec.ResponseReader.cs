@@ -33,7 +33,7 @@ internal static partial class ControlCodec
 
         internal Dictionary<string, JsonValue> ReadObject(JsonValue value)
         {
-            if (value.Kind != Level.Default)
+            if (value.Kind != JsonKind.Object)
             {
                 throw NewFailure();
             }
@@ -78,7 +78,7 @@ internal static partial class ControlCodec
         /// Reads an identifier-token name, not the IP:port shape that FieldReader.TryReadHostPort
         /// checks.
         /// </summary>
-        internal string ReadHostPort(JsonValue value)
+        internal string ReadName(JsonValue value)
         {
             return Check(FieldReader.TryReadName(value, out var decoded), decoded);
         }
@@ -107,18 +107,18 @@ internal static partial class ControlCodec
         }
 
         /// <summary>
-        /// Fourth is the JSON null kind; it decodes to a null reference.
+        /// A JSON null decodes to a null reference.
         /// </summary>
         private static T? ReadOptional<T>(JsonValue value, Func<JsonValue, T> read) where T : class
         {
-            return value.Kind != Level.Fourth ? read(value) : null;
+            return value.Kind != JsonKind.Null ? read(value) : null;
         }
 
         internal StatusSnapshot ReadStatusSnapshot(JsonValue value)
         {
             // A present telemetry_enabled switches to the larger key set. Without it the snapshot
             // must match the base set exactly.
-            var telemetryKeysPresent = value.Kind == Level.Default && value.Members!.ContainsKey("telemetry_enabled");
+            var telemetryKeysPresent = value.Kind == JsonKind.Object && value.Members!.ContainsKey("telemetry_enabled");
             var values = ReadObjectWithFields(value, telemetryKeysPresent ? SchemaFields.SnapshotWithTelemetryFields : SchemaFields.SnapshotFields);
             var instanceId = ReadHexId(values["instance_id"]);
             var generation = ReadUInt64(values["generation"]);
@@ -130,7 +130,7 @@ internal static partial class ControlCodec
             // The bound of 65535 makes the narrowing cast to int lossless.
             var attempt = (int)Check(reader.TryReadUInt64Bounded(values["attempt"], MaxTunnelAttempt, out var attemptValue), attemptValue);
             var target = ReadOptional(values["target"], ReadTarget);
-            var lastError = values["last_error"].Kind == Level.Fourth ? (StatusCode?)null : (StatusCode)ReadEnumIndex(values["last_error"], ControlWire.StatusCodes);
+            var lastError = values["last_error"].Kind == JsonKind.Null ? (StatusCode?)null : (StatusCode)ReadEnumIndex(values["last_error"], ControlWire.StatusCodes);
             var conditions = ReadOptional(values["conditions"], ReadConditions);
             var internet = ReadEnumIndex(values["internet"], ControlWire.Reachabilities);
             var telemetry = ReadOptional(values["telemetry"], ReadTelemetry);
@@ -158,7 +158,7 @@ internal static partial class ControlCodec
         private ControlTarget ReadTarget(JsonValue value)
         {
             var values = ReadObjectWithFields(value, SchemaFields.TargetFields);
-            return new ControlTarget(ReadHostPort(values["game_id"]), ReadHostPort(values["game_region_id"]), ReadHostPort(values["node_id"]));
+            return new ControlTarget(ReadName(values["game_id"]), ReadName(values["game_region_id"]), ReadName(values["node_id"]));
         }
 
         private ControlConditions ReadConditions(JsonValue value)
@@ -172,7 +172,7 @@ internal static partial class ControlCodec
         private ControlTelemetry ReadTelemetry(JsonValue value)
         {
             var values = ReadObjectWithFields(value, SchemaFields.TelemetryFields);
-            var rtt = values["access_rtt_us"].Kind == Level.Fourth ? (uint?)null : (uint)Check(reader.TryReadUInt64Bounded(values["access_rtt_us"], uint.MaxValue, out var rttValue), rttValue);
+            var rtt = values["access_rtt_us"].Kind == JsonKind.Null ? (uint?)null : (uint)Check(reader.TryReadUInt64Bounded(values["access_rtt_us"], uint.MaxValue, out var rttValue), rttValue);
             return new ControlTelemetry(rtt, ReadUInt64(values["rx_bytes"]), ReadUInt64(values["tx_bytes"]), ReadTimestamp(values["sampled_at"]));
         }
 
@@ -180,7 +180,7 @@ internal static partial class ControlCodec
         {
             var values = ReadObjectWithFields(value, SchemaFields.LoginResultFields);
             var opaque = Check(FieldReader.TryReadAccountToken(values["token"], out var tokenText), tokenText);
-            var expires = values["expires_at"].Kind == Level.Fourth ? (DateTime?)null : ReadTimestamp(values["expires_at"]);
+            var expires = values["expires_at"].Kind == JsonKind.Null ? (DateTime?)null : ReadTimestamp(values["expires_at"]);
             if (!AccountToken.TryCreate(opaque, out var token))
             {
                 throw NewFailure();
@@ -279,7 +279,7 @@ internal static partial class ControlCodec
 
         private List<JsonValue> ReadArray(JsonValue value, int maximum)
         {
-            if (value.Kind != Level.DefaultAlt || value.Items!.Count > maximum)
+            if (value.Kind != JsonKind.Array || value.Items!.Count > maximum)
             {
                 throw NewFailure();
             }
@@ -294,7 +294,7 @@ internal static partial class ControlCodec
             foreach (var item in ReadArray(values["regions"], 128))
             {
                 var region = ReadObjectWithFields(item, SchemaFields.RegionFields);
-                var result = new ExitRegion(ReadHostPort(region["id"]), ReadText128(region["name"]));
+                var result = new ExitRegion(ReadName(region["id"]), ReadText128(region["name"]));
                 // Duplicate ids fail only in production, so the schema-only pass classifies them
                 // as a semantic error.
                 if (!identifiers.Add(result.Id) && !reader.SchemaOnly)
@@ -309,13 +309,13 @@ internal static partial class ControlCodec
         internal NodesResult ReadNodes(JsonValue value)
         {
             var values = ReadObjectWithFields(value, SchemaFields.NodesResultFields);
-            var region = ReadHostPort(values["region_id"]);
+            var region = ReadName(values["region_id"]);
             var nodes = new List<ControlNode>();
             var identifiers = new HashSet<string>(StringComparer.Ordinal);
             foreach (var item in ReadArray(values["nodes"], 256))
             {
                 var node = ReadObjectWithFields(item, SchemaFields.NodeFields);
-                var result = new ControlNode(ReadHostPort(node["id"]), ReadHostPort(node["region_id"]), ReadText128(node["name"]), ReadBool(node["available"]));
+                var result = new ControlNode(ReadName(node["id"]), ReadName(node["region_id"]), ReadText128(node["name"]), ReadBool(node["available"]));
                 // Nodes must have unique ids and belong to the requested region. Both rules are
                 // semantic, so the schema-only pass skips them.
                 if (!identifiers.Add(result.Id) || result.RegionId != region)
@@ -355,20 +355,20 @@ internal static partial class ControlCodec
                     ReadTimestamp(entry["at"]), ReadUInt64(entry["generation"]),
                     (int)Check(reader.TryReadUInt64Bounded(entry["attempt"], MaxTunnelAttempt, out var attempt), attempt),
                     (ControlState)ReadEnumIndex(entry["state"], ControlWire.States),
-                    entry["error"].Kind == Level.Fourth ? (StatusCode?)null : (StatusCode)ReadEnumIndex(entry["error"], ControlWire.StatusCodes)));
+                    entry["error"].Kind == JsonKind.Null ? (StatusCode?)null : (StatusCode)ReadEnumIndex(entry["error"], ControlWire.StatusCodes)));
             }
             var counters = ReadObjectWithFields(values["counters"], SchemaFields.CounterFields);
             // The endpoint uses the stricter IP:port shape, unlike the name fields read through
-            // ReadHostPort.
-            var endpoint = values["endpoint"].Kind == Level.Fourth ? null : Check(FieldReader.TryReadHostPort(values["endpoint"], out var endpointText), endpointText);
+            // ReadName.
+            var endpoint = values["endpoint"].Kind == JsonKind.Null ? null : Check(FieldReader.TryReadHostPort(values["endpoint"], out var endpointText), endpointText);
             return new DiagnosticsReport(
                 ReadTimestamp(values["generated_at"]), ReadHexId(values["instance_id"]), ReadStatusSnapshot(values["status"]),
                 endpoint,
                 history,
                 new DiagnosticsCounters(
                     ReadUInt64(counters["recoveries"]), ReadUInt64(counters["stale_completions"]), ReadUInt64(counters["dropped_events"]), ReadUInt64(counters["telemetry_suppressed"]),
-                    counters["forward"].Kind == Level.Fourth ? null : ReadCounterMap(counters["forward"], SchemaFields.ForwardCounterFields),
-                    counters["probe"].Kind == Level.Fourth ? null : ReadCounterMap(counters["probe"], SchemaFields.ProbeCounterFields)),
+                    counters["forward"].Kind == JsonKind.Null ? null : ReadCounterMap(counters["forward"], SchemaFields.ForwardCounterFields),
+                    counters["probe"].Kind == JsonKind.Null ? null : ReadCounterMap(counters["probe"], SchemaFields.ProbeCounterFields)),
                 ReadOptional(values["drivers"], ReadDriverHashes), ReadBool(values["truncated"]), session, serviceVersion);
         }
 
@@ -377,10 +377,10 @@ internal static partial class ControlCodec
             var values = ReadObjectWithFields(value, SchemaFields.SessionEvidenceFields);
             var profile = ControlWire.SessionProfiles[ReadEnumIndex(values["profile"], ControlWire.SessionProfiles)];
             var session = ReadReference(values["session_ref"]);
-            string? exitNode = values["exit_node"].Kind == Level.Fourth ? null : ReadHostPort(values["exit_node"]);
-            var policy = values["policy_ref"].Kind == Level.Fourth ? null : ReadReference(values["policy_ref"]);
+            string? exitNode = values["exit_node"].Kind == JsonKind.Null ? null : ReadName(values["exit_node"]);
+            var policy = values["policy_ref"].Kind == JsonKind.Null ? null : ReadReference(values["policy_ref"]);
             string? catalogVersion = null;
-            if (values["catalog_version"].Kind != Level.Fourth)
+            if (values["catalog_version"].Kind != JsonKind.Null)
             {
                 catalogVersion = ReadString(values["catalog_version"]);
                 if (!IsPrintableAsciiToken(catalogVersion))
@@ -388,7 +388,7 @@ internal static partial class ControlCodec
                     throw NewFailure();
                 }
             }
-            DateTime? renewAfter = values["renew_after"].Kind == Level.Fourth ? null : ReadTimestamp(values["renew_after"]);
+            DateTime? renewAfter = values["renew_after"].Kind == JsonKind.Null ? null : ReadTimestamp(values["renew_after"]);
             return new SessionEvidence(
                 profile, session, exitNode, policy, catalogVersion,
                 ReadTimestamp(values["expires_at"]),

@@ -229,7 +229,7 @@ internal static partial class ControlCodec
 
     /// <summary>
     /// Decodes a request in two passes. A production failure is re-run schema-only, so the
-    /// rejection layer tells a shape error (Second) apart from a value-rule error (SecondAlt).
+    /// rejection layer tells a shape error (Shape) apart from a value-rule error (Semantic).
     /// Empty or oversized bodies and malformed JSON are reported first with their own layers.
     /// </summary>
     internal static DecodingResult DecodeRequest(ReadOnlySpan<byte> body)
@@ -237,11 +237,11 @@ internal static partial class ControlCodec
         // Request bodies are limited to 16 KiB. Responses and events have a separate 64 KiB limit.
         if (body.Length == 0 || body.Length > 16_384)
         {
-            return new DecodingResult(null, ResponseCode.InvalidRequest, null, SlotKind.First);
+            return new DecodingResult(null, ResponseCode.InvalidRequest, null, RejectionLayer.Size);
         }
         if (!JsonParser.TryParse(body, out var root))
         {
-            return new DecodingResult(null, ResponseCode.InvalidRequest, null, SlotKind.FirstAlt);
+            return new DecodingResult(null, ResponseCode.InvalidRequest, null, RejectionLayer.Syntax);
         }
 
         // The first pass runs with every semantic rule enforced. Only when it fails is the
@@ -253,13 +253,13 @@ internal static partial class ControlCodec
         }
         var schemaOnly = DecodeRequest(root, new FieldReader(SchemaOnly: true));
         var rejected = production.ToRejection();
-        rejected.Layer = schemaOnly.Ok ? SlotKind.SecondAlt : SlotKind.Second;
+        rejected.Layer = schemaOnly.Ok ? RejectionLayer.Semantic : RejectionLayer.Shape;
         return rejected;
     }
 
     private static DecodingResult DecodeRequest(JsonValue root, FieldReader reader)
     {
-        if (root.Kind != Level.Default)
+        if (root.Kind != JsonKind.Object)
         {
             return ErrorResponse(ResponseCode.InvalidRequest, null);
         }
@@ -300,14 +300,14 @@ internal static partial class ControlCodec
         }
         var method = (ControlMethod)methodIndex;
 
-        if (members["params"].Kind != Level.Default)
+        if (members["params"].Kind != JsonKind.Object)
         {
             return ErrorResponse(ResponseCode.InvalidRequest, requestId);
         }
         var parameters = DecodeParams(method, members["params"], reader);
         return parameters is null
             ? ErrorResponse(ResponseCode.InvalidRequest, requestId)
-            : new DecodingResult(new ControlRequest(requestId, method, parameters), ResponseCode.InvalidRequest, null, SlotKind.First);
+            : new DecodingResult(new ControlRequest(requestId, method, parameters), ResponseCode.InvalidRequest, null, RejectionLayer.Size);
     }
 
     /// <summary>
@@ -402,7 +402,7 @@ internal static partial class ControlCodec
             case ControlMethod.StartEmailVerification:
                 // Kind is checked before Members is read, because locale is probed before the
                 // key-set check runs.
-                if (value.Kind != Level.Default)
+                if (value.Kind != JsonKind.Object)
                 {
                     return null;
                 }
@@ -592,7 +592,7 @@ internal static partial class ControlCodec
     /// </summary>
     internal static DecodingResult ErrorResponse(ResponseCode code, string? echo)
     {
-        return new DecodingResult(null, code, echo, SlotKind.Second);
+        return new DecodingResult(null, code, echo, RejectionLayer.Shape);
     }
 
     internal static class SchemaFields
@@ -748,7 +748,7 @@ internal static partial class ControlCodec
         internal static bool TryReadObjectWithKeys(JsonValue value, string[] names, out Dictionary<string, JsonValue> members)
         {
             members = value.Members!;
-            if (value.Kind != Level.Default || members.Count != names.Length)
+            if (value.Kind != JsonKind.Object || members.Count != names.Length)
             {
                 return false;
             }
@@ -767,20 +767,20 @@ internal static partial class ControlCodec
             // On a non-string value, decoded falls back to an empty string; callers must check the
             // return value.
             decoded = value.Text ?? "";
-            return value.Kind == Level.Second;
+            return value.Kind == JsonKind.String;
         }
 
         internal static bool TryReadBool(JsonValue value, out bool decoded)
         {
-            // Third stands for true and ThirdAlt for false. Any other kind fails the check.
-            decoded = value.Kind == Level.Third;
-            return value.Kind is Level.Third or Level.ThirdAlt;
+            // Any kind other than true or false fails the check.
+            decoded = value.Kind == JsonKind.True;
+            return value.Kind is JsonKind.True or JsonKind.False;
         }
 
         internal bool TryReadUInt64Bounded(JsonValue value, ulong maximum, out ulong decoded)
         {
             decoded = 0;
-            if (value.Kind != Level.SecondAlt)
+            if (value.Kind != JsonKind.Number)
             {
                 return false;
             }
@@ -804,7 +804,7 @@ internal static partial class ControlCodec
         internal bool TryReadInt64(JsonValue value, out long decoded)
         {
             decoded = 0;
-            if (value.Kind != Level.SecondAlt)
+            if (value.Kind != JsonKind.Number)
             {
                 return false;
             }
@@ -914,7 +914,7 @@ internal static partial class ControlCodec
         {
             var result = new Dictionary<string, object?>(StringComparer.Ordinal);
             decoded = result;
-            if (value.Kind != Level.Default || !ClientEvents.Fields.TryGetValue(name, out var allowed))
+            if (value.Kind != JsonKind.Object || !ClientEvents.Fields.TryGetValue(name, out var allowed))
             {
                 return false;
             }
@@ -924,7 +924,7 @@ internal static partial class ControlCodec
                 {
                     return false;
                 }
-                if (ClientEvents.IsLoginOutcome(key))
+                if (ClientEvents.IsFlagField(key))
                 {
                     if (!TryReadBool(member, out var flag))
                     {

@@ -6,14 +6,14 @@ namespace ControlProtocol2
 {
     internal sealed class InvalidResponseException : Exception
     {
-        private readonly SlotKind layer;
+        private readonly RejectionLayer layer;
 
-        public InvalidResponseException(SlotKind layer) : base("invalid_response")
+        public InvalidResponseException(RejectionLayer layer) : base("invalid_response")
         {
             this.layer = layer;
         }
 
-        internal SlotKind Layer
+        internal RejectionLayer Layer
         {
             get { return layer; }
         }
@@ -23,12 +23,12 @@ namespace ControlProtocol2
         ControlRequest? Request,
         ResponseCode Code,
         string? EchoId,
-        SlotKind Layer)
+        RejectionLayer Layer)
     {
         /// <summary>
         /// Settable, so a decoder can name the layer after a second, schema-only pass.
         /// </summary>
-        public SlotKind Layer { get; set; } = Layer;
+        public RejectionLayer Layer { get; set; } = Layer;
 
         /// <summary>The same result as a rejection: a copy without a request.</summary>
         public DecodingResult ToRejection()

@@ -7,26 +7,26 @@ namespace ControlProtocol2;
 /// </summary>
 internal sealed class JsonValue
 {
-     private JsonValue(Level kind, string? text = null,
+     private JsonValue(JsonKind kind, string? text = null,
                System.Collections.Generic.Dictionary<string, JsonValue>? members = null,
                System.Collections.Generic.List<JsonValue>? items = null)
      {
           Kind = kind; Text = text; Members = members; Items = items;
      }
-     internal Level Kind { get; }
+     internal JsonKind Kind { get; }
      internal string? Text { get; }
      internal System.Collections.Generic.Dictionary<string, JsonValue>? Members { get; }
      internal System.Collections.Generic.List<JsonValue>? Items { get; }
-     internal static JsonValue FromText(string value) => new(Level.Second, text: value);
-     internal static JsonValue FromNumber(string value) => new(Level.SecondAlt, text: value);
+     internal static JsonValue FromText(string value) => new(JsonKind.String, text: value);
+     internal static JsonValue FromNumber(string value) => new(JsonKind.Number, text: value);
      internal static JsonValue FromObject(System.Collections.Generic.Dictionary<string, JsonValue> value) =>
-          new(Level.Default, members: value);
+          new(JsonKind.Object, members: value);
      internal static JsonValue FromArray(System.Collections.Generic.List<JsonValue> value) =>
-          new(Level.DefaultAlt, items: value);
+          new(JsonKind.Array, items: value);
      /// <summary>
      /// True, false and null are shared instances; every other value is created per parse.
      /// </summary>
-     internal static readonly JsonValue TrueValue = new(Level.Third);
-     internal static readonly JsonValue FalseValue = new(Level.ThirdAlt);
-     internal static readonly JsonValue NullValue = new(Level.Fourth);
+     internal static readonly JsonValue TrueValue = new(JsonKind.True);
+     internal static readonly JsonValue FalseValue = new(JsonKind.False);
+     internal static readonly JsonValue NullValue = new(JsonKind.Null);
 }

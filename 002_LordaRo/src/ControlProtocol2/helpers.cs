@@ -1,11 +1,15 @@
 namespace ControlProtocol2;
 
-internal enum SlotKind
+/// <summary>
+/// Where a decoder refused a body: its size, its JSON syntax, its shape (which keys and kinds), or
+/// a value rule that only the full pass checks.
+/// </summary>
+internal enum RejectionLayer
 {
-    First,
-    FirstAlt,
-    Second,
-    SecondAlt
+    Size,
+    Syntax,
+    Shape,
+    Semantic
 }
 
 /// <summary>
@@ -24,13 +28,14 @@ internal enum PairKind
     SecondaryAlt
 }
 
-internal enum Level
+/// <summary>The kind of a parsed JSON value.</summary>
+internal enum JsonKind
 {
-    Default,
-    DefaultAlt,
-    Second,
-    SecondAlt,
-    Third,
-    ThirdAlt,
-    Fourth
+    Object,
+    Array,
+    String,
+    Number,
+    True,
+    False,
+    Null
 }

@@ -39,10 +39,9 @@ public static class ClientEvents
     public static IReadOnlyList<string> Wheres { get; } = new ReadOnlyArray<string>(new[] { "login", "library", "start", "stop", "export" });
 
     /// <summary>
-    /// True for "ok" and for "fatal", the two fields that appear to be handled as flags and not as
-    /// checked strings.
+    /// True for "ok" and for "fatal", the two fields read as flags and not as checked strings.
     /// </summary>
-    internal static bool IsLoginOutcome(string text) =>
+    internal static bool IsFlagField(string text) =>
         string.Equals(text, "ok", StringComparison.Ordinal) || string.Equals(text, "fatal", StringComparison.Ordinal);
 
     internal static bool IsOsBuildField(string text) =>

@@ -7,10 +7,10 @@ namespace LordaRo.Control;
 public sealed class ControlClient
 {
     /// <summary>
-    /// Supplies the pipe endpoint and the per-method attempt timeouts; the same transport is handed
+    /// Supplies the pipe endpoint and the per-method attempt timeouts; the same options are handed
     /// to each status subscription.
     /// </summary>
-    private readonly ConnectOptions _transport;
+    private readonly ConnectOptions _options;
 
     /// <summary>Initializes a control client for the local service.</summary>
     /// <remarks>Uses the service's production Windows named pipe.</remarks>
@@ -19,10 +19,10 @@ public sealed class ControlClient
     }
 
     /// <summary>
-    /// Lets a different transport, with its own pipe and timeouts, be supplied in place of the
-    /// production one.
+    /// Lets different options, with their own pipe and timeouts, be supplied in place of the
+    /// production ones.
     /// </summary>
-    internal ControlClient(ConnectOptions transport) => _transport = transport;
+    internal ControlClient(ConnectOptions options) => _options = options;
 
     /// <summary>Loads the status snapshot without enabling telemetry events.</summary>
     /// <param name="cancellation">Stops local waiting for the response; it does not cancel an applied service operation.</param>
@@ -163,7 +163,7 @@ public sealed class ControlClient
     /// <param name="onSignal">Handler receiving subscription signals.</param>
     /// <returns>The subscription object.</returns>
     public StatusSubscription SubscribeStatus(bool telemetry, Action<SubscriptionSignal> onSignal)
-        => new(_transport, telemetry, onSignal);
+        => new(_options, telemetry, onSignal);
 
     /// <summary>
     /// All public calls funnel through here, which sets the request id, enforces the deadline and
@@ -184,14 +184,14 @@ public sealed class ControlClient
         // The linked source fires on whichever comes first, the caller's token or the per-method
         // deadline, so one token bounds both connecting and the exchange.
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
-        // The deadline is chosen per method by the transport, so slow operations such as
+        // The deadline is chosen per method by the options, so slow operations such as
         // connecting a tunnel can get a longer budget than a status read.
-        timeout.CancelAfter(_transport.TimeoutFor(method));
+        timeout.CancelAfter(_options.TimeoutFor(method));
         try
         {
             // Each call opens its own pipe connection and disposes it after one reply, so no state
             // is shared between concurrent calls on the same client.
-            using var connection = await NamedPipeConnection.ConnectAsync(_transport, timeout.Token).ConfigureAwait(false);
+            using var connection = await NamedPipeConnection.ConnectAsync(_options, timeout.Token).ConfigureAwait(false);
             return await ExchangeAsync(connection, method, id, request, timeout.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (!cancellation.IsCancellationRequested)

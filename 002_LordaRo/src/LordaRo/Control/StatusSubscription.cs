@@ -152,13 +152,13 @@ public sealed class StatusSubscription : IAsyncDisposable, IDisposable
      }
 
 
-     private async Task<ConnectionSession> ConnectAsync(bool Telemetry2,
+     private async Task<ConnectionSession> ConnectAsync(bool telemetry,
                                                         CancellationToken cancellation)
      {
           string requestId = ControlProtocol.NewId();
           byte[] request = ControlCodec.EncodeRequest(new ControlRequest(
                requestId, ControlMethod.SubscribeStatus,
-               new SubscribeParams(Telemetry2)));
+               new SubscribeParams(telemetry)));
           using CancellationTokenSource attempt =
                CancellationTokenSource.CreateLinkedTokenSource(cancellation);
           attempt.CancelAfter(options.TimeoutFor(ControlMethod.SubscribeStatus));
@@ -172,7 +172,7 @@ public sealed class StatusSubscription : IAsyncDisposable, IDisposable
                StatusSnapshot first = (StatusSnapshot)await ControlClient.ExchangeAsync(
                     connection, ControlMethod.SubscribeStatus, requestId, request,
                     attempt.Token).ConfigureAwait(false);
-               ConnectionSession result = new(connection, Telemetry2, first);
+               ConnectionSession result = new(connection, telemetry, first);
                // Ownership passes to the session; clearing the local keeps the finally block from
                // disposing it.
                connection = null;
