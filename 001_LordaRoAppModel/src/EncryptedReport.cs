@@ -12,20 +12,19 @@ public static class EncryptedReport
     /// <summary>
     /// 9 + 16 + 12 + 16 = 53 bytes of overhead on top of MaxPlainBytes.
     /// </summary>
-    public const int MaxFileBytes = 4 * 1024 * 1024 + 53;
+    public const int MaxFileBytes = MaxPlainBytes + 53;
     public const int MinPasswordLength = 12, MaxPasswordLength = 512;
-    private const int KeySize = 32, NonceSize = 12, TagSize = 16, Rounds = 600_000;
+    private const int KeySize = 32, SaltSize = 16, NonceSize = 12, TagSize = 16, Rounds = 600_000;
     private static ReadOnlySpan<byte> Magic => "LBREPORT\x01"u8;
-    private static int HeaderSize => Magic.Length + TagSize + NonceSize;
+    private static int HeaderSize => Magic.Length + SaltSize + NonceSize;
 
     public static byte[] Encrypt(byte[] plain, string password)
     {
         if (plain.Length is 0 or > MaxPlainBytes) throw new InvalidDataException();
         var output = new byte[HeaderSize + TagSize + plain.Length];
         Magic.CopyTo(output);
-        // Fills the salt (TagSize bytes reused as the salt length) and the nonce together; both
-        // are fresh random values for every report.
-        RandomNumberGenerator.Fill(output.AsSpan(Magic.Length, TagSize + NonceSize));
+        // Fills the salt and the nonce together; both are fresh random values for every report.
+        RandomNumberGenerator.Fill(output.AsSpan(Magic.Length, SaltSize + NonceSize));
         var key = DeriveKey(output, password);
         try
         {
@@ -65,6 +64,6 @@ public static class EncryptedReport
         if (password.Length is < MinPasswordLength or > MaxPasswordLength)
             throw new ArgumentException(nameof(password));
         return Rfc2898DeriveBytes.Pbkdf2(password.AsSpan(),
-            header.AsSpan(Magic.Length, TagSize), Rounds, HashAlgorithmName.SHA256, KeySize);
+            header.AsSpan(Magic.Length, SaltSize), Rounds, HashAlgorithmName.SHA256, KeySize);
     }
 }

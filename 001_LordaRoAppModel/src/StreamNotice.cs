@@ -1,8 +1,7 @@
 namespace LordaRo.AppModel;
 
 /// <summary>
-/// Result of a user-initiated stream action, such as probing either
-/// destination.
+/// Why the status stream was interrupted, and when it is tried again.
 /// </summary>
 public sealed record StreamNotice(string Code, DateTimeOffset RetryAt) {
 	public string Text(DateTimeOffset now) {

@@ -95,7 +95,7 @@ public sealed partial class PaymentWindow : Window
         // Unparseable targets are cancelled without a message.
         if (!Uri.TryCreate(args.Uri, UriKind.Absolute, out var target)) { args.Cancel = true; return; }
         // A return page is never loaded; its URL alone yields the outcome and closes the window.
-        if (PaymentPages.OutcomeOf(target) is { } start) { args.Cancel = true; End(start); return; }
+        if (PaymentPages.OutcomeOf(target) is { } returned) { args.Cancel = true; End(returned); return; }
         if (PaymentPages.IsAllowed(target)) return;
         args.Cancel = true;
         PaymentWindowStatus.Text = L10n.T("s0144");
@@ -105,8 +105,8 @@ public sealed partial class PaymentWindow : Window
     {
         // A redirect that never issues a second navigation still changes the source.
         if (Uri.TryCreate(sender.Source, UriKind.Absolute, out var current) &&
-            PaymentPages.OutcomeOf(current) is { } start)
-            End(start);
+            PaymentPages.OutcomeOf(current) is { } returned)
+            End(returned);
     }
 
     private void Core_NavigationCompleted(CoreWebView2 sender, CoreWebView2NavigationCompletedEventArgs args)

@@ -17,12 +17,12 @@ public sealed class ExitRegionItem(ExitRegion region)
     /// </summary>
     public override string ToString() => Caption;
 }
-/// <summary>Display adapter for a controlled session, marking unavailable ones.</summary>
+/// <summary>Display adapter for an exit node, marking unavailable ones.</summary>
 public sealed class NodeItem(ControlNode node)
 {
     public string Id { get; } = node.Id;
     /// <summary>
-    /// Unavailable sessions keep their catalog caption and only gain a localized suffix; available
+    /// Unavailable nodes keep their catalog caption and only gain a localized suffix; available
     /// ones append an empty string.
     /// </summary>
     public string Caption { get; } = CatalogText.Route(node.Id, node.Name) + (node.Available ? "" : L10n.T("s0064"));
