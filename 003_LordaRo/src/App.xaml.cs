@@ -104,7 +104,7 @@ internal sealed class TrayIcon : IDisposable
     internal const string WindowClass = "LordaRo.TrayWindow";
     internal const int CommandOpen = 1;
     internal const int CommandStopAndExit = 2;
-    internal const uint ShowRequestMessage = 0x8002; // WM_APP + 2
+    internal const uint ShowRequestMessage = WmApp + 2;
     const uint WmApp = 0x8000;
     const uint CallbackMessage = WmApp + 1;
     const uint IconId = 1;

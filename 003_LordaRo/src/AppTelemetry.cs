@@ -38,7 +38,7 @@ namespace LordaRo
         /// <summary>
         /// A negative build number is clamped to 0 before the cast, so the ulong cannot wrap.
         /// </summary>
-        internal static Task<bool> ReportStartAsync() => ReportAsync("app_start", new Dictionary<string, object?>
+        internal static Task<bool> ReportStartAsync() => ReportAsync(ClientEvents.AppStart, new Dictionary<string, object?>
         {
             ["client_version"] = ClientVersion,
             ["os_build"] = (ulong)Math.Max(Environment.OSVersion.Version.Build, 0)
@@ -51,7 +51,7 @@ namespace LordaRo
             {
                 // Task.Run keeps the async call off the caller's synchronization context, so a
                 // blocking Wait on the UI thread cannot deadlock.
-                Task.Run(() => ReportAsync("app_exit",
+                Task.Run(() => ReportAsync(ClientEvents.AppExit,
                     new Dictionary<string, object?>())).Wait(Timeout + TimeSpan.FromMilliseconds(500));
             }
             catch (Exception) { }
@@ -74,8 +74,8 @@ namespace LordaRo
                 ?.InformationalVersion ?? "";
             // Keeps only characters in [A-Za-z0-9.+-_] and at most 64 of them. An empty result is
             // reported as "unknown".
-            string value = new(new string(raw.Where(c => char.IsAsciiLetterOrDigit(c) ||
-                c is '.' or '+' or '-' or '_').ToArray()).Take(64).ToArray());
+            string value = new(raw.Where(c => char.IsAsciiLetterOrDigit(c) ||
+                c is '.' or '+' or '-' or '_').Take(64).ToArray());
             return value.Length == 0 ? "unknown" : value;
         }
     }

@@ -67,7 +67,7 @@ namespace LordaRo
                 Write(Text(exception, type, stackHash, frames, fatal, DateTime.UtcNow));
 
                 // The process may terminate immediately after a fatal report.
-                var telemetry = Task.Run(() => AppTelemetry.ReportAsync("client_crash",
+                var telemetry = Task.Run(() => AppTelemetry.ReportAsync(ClientEvents.ClientCrash,
                     new Dictionary<string, object?>
                     {
                         ["exception_type"] = type,

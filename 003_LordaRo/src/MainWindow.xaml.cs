@@ -463,8 +463,8 @@ public sealed partial class MainWindow
     // The password boxes are cleared as soon as the dialog has closed.
     private async Task<string?> ReportPasswordAsync(bool create)
     {
-        var password = new PasswordBox { Header = L10n.T("report_password"), MaxLength = 512 };
-        var repeat = new PasswordBox { Header = L10n.T("report_repeat"), MaxLength = 512 };
+        var password = new PasswordBox { Header = L10n.T("report_password"), MaxLength = EncryptedReport.MaxPasswordLength };
+        var repeat = new PasswordBox { Header = L10n.T("report_repeat"), MaxLength = EncryptedReport.MaxPasswordLength };
         var message = new TextBlock { Text = create ? L10n.T("report_hint") : "", TextWrapping = TextWrapping.Wrap };
         var panel = new StackPanel { Spacing = 10 };
         panel.Children.Add(password);
@@ -483,7 +483,7 @@ public sealed partial class MainWindow
         // or a mismatched repeat when creating one, never leaves this dialog.
         dialog.PrimaryButtonClick += delegate(ContentDialog _, ContentDialogButtonClickEventArgs args)
         {
-            if (password.Password.Length < 12 || (create && password.Password != repeat.Password))
+            if (password.Password.Length < EncryptedReport.MinPasswordLength || (create && password.Password != repeat.Password))
             {
                 args.Cancel = true;
                 message.Text = L10n.T("report_invalid");
@@ -509,7 +509,7 @@ public sealed partial class MainWindow
             using Stream stream = await file.OpenStreamForReadAsync();
             // The file is rejected before it is read when it is empty or above the size limit.
             // Because of that limit, the cast to int below cannot overflow.
-            if (stream.Length <= 0 || stream.Length > 4194357)
+            if (stream.Length <= 0 || stream.Length > EncryptedReport.MaxFileBytes)
                 throw new InvalidDataException();
             byte[] data = new byte[(int)stream.Length];
             await stream.ReadExactlyAsync(data);

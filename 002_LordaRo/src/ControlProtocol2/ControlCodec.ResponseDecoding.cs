@@ -22,7 +22,7 @@ internal static partial class ControlCodec
     /// </summary>
     private static JsonValue ParseDocument(ReadOnlySpan<byte> body)
     {
-        if (body.Length == 0 || body.Length > 65_536)
+        if (body.Length == 0 || body.Length > ControlProtocol.MaxFrameBytes)
         {
             throw new InvalidResponseException(RejectionLayer.Size);
         }

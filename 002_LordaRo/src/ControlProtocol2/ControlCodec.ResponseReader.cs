@@ -66,7 +66,7 @@ internal static partial class ControlCodec
 
         internal ulong ReadUInt64(JsonValue value)
         {
-            return Check(reader.TryReadUInt64Bounded(value, 9_007_199_254_740_991UL, out var decoded), decoded);
+            return Check(reader.TryReadUInt64Bounded(value, ControlProtocol.MaxSafeInteger, out var decoded), decoded);
         }
 
         internal string ReadHexId(JsonValue value)
@@ -100,7 +100,7 @@ internal static partial class ControlCodec
 
         internal void CheckVersion2(Dictionary<string, JsonValue> values)
         {
-            if (!reader.TryReadInt64(GetRequiredMember(values, "version"), out var version) || version != 2L)
+            if (!reader.TryReadInt64(GetRequiredMember(values, "version"), out var version) || version != ControlProtocol.Version)
             {
                 throw NewFailure();
             }

@@ -73,7 +73,7 @@ internal static partial class ControlCodec
             using (var writer = new Utf8JsonWriter(buffer, JsonWriterOptions))
             {
                 writer.WriteStartObject();
-                writer.WriteNumber("version", 2);
+                writer.WriteNumber("version", ControlProtocol.Version);
                 writer.WriteString("request_id", request.RequestId);
                 writer.WriteString("method", ControlWire.Name(request.Method));
                 writer.WritePropertyName("params");
@@ -235,7 +235,7 @@ internal static partial class ControlCodec
     internal static DecodingResult DecodeRequest(ReadOnlySpan<byte> body)
     {
         // Request bodies are limited to 16 KiB. Responses and events have a separate 64 KiB limit.
-        if (body.Length == 0 || body.Length > 16_384)
+        if (body.Length == 0 || body.Length > ControlProtocol.MaxRequestBytes)
         {
             return new DecodingResult(null, ResponseCode.InvalidRequest, null, RejectionLayer.Size);
         }
@@ -272,7 +272,7 @@ internal static partial class ControlCodec
         }
         // The version is checked before the envelope keys, so a wrong version reports
         // UnsupportedVersion even when the rest of the shape differs.
-        if (version != 2L)
+        if (version != ControlProtocol.Version)
         {
             return ErrorResponse(ResponseCode.UnsupportedVersion, null);
         }
@@ -358,10 +358,9 @@ internal static partial class ControlCodec
             case ControlMethod.Connect:
                 // 2^53-1 is the largest integer a JSON double represents exactly, so generations
                 // stay lossless for any JSON reader.
-                const ulong maximumGeneration = 9_007_199_254_740_991UL;
                 if (!FieldReader.TryReadObjectWithKeys(value, SchemaFields.ConnectFields, out var connect) ||
                     !FieldReader.TryReadHex32Id(connect["instance_id"], out var instanceId) ||
-                    !reader.TryReadUInt64Bounded(connect["expected_generation"], maximumGeneration, out var generation) ||
+                    !reader.TryReadUInt64Bounded(connect["expected_generation"], ControlProtocol.MaxSafeInteger, out var generation) ||
                     !FieldReader.TryReadName(connect["game_id"], out var gameId) ||
                     !FieldReader.TryReadName(connect["game_region_id"], out var gameRegion) ||
                     !FieldReader.TryReadName(connect["node_id"], out var node))
@@ -372,7 +371,7 @@ internal static partial class ControlCodec
             case ControlMethod.Disconnect:
                 if (!FieldReader.TryReadObjectWithKeys(value, SchemaFields.DisconnectFields, out var disconnect) ||
                     !FieldReader.TryReadHex32Id(disconnect["instance_id"], out var disconnectInstance) ||
-                    !reader.TryReadUInt64Bounded(disconnect["expected_generation"], 9_007_199_254_740_991UL, out var disconnectGeneration))
+                    !reader.TryReadUInt64Bounded(disconnect["expected_generation"], ControlProtocol.MaxSafeInteger, out var disconnectGeneration))
                 {
                     return null;
                 }
@@ -934,7 +933,7 @@ internal static partial class ControlCodec
                 }
                 else if (ClientEvents.IsOsBuildField(key))
                 {
-                    if (!TryReadUInt64Bounded(member, uint.MaxValue, out var number))
+                    if (!TryReadUInt64Bounded(member, ClientEvents.MaxOsBuild, out var number))
                     {
                         return false;
                     }

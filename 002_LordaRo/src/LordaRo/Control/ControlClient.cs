@@ -214,7 +214,7 @@ public sealed class ControlClient
         await connection.SendAsync(request, cancellation).ConfigureAwait(false);
         // Replies larger than 65536 bytes are not accepted by this frame read, which caps memory
         // spent on one response.
-        var body = await connection.ReceiveFrameAsync(65536, cancellation).ConfigureAwait(false);
+        var body = await connection.ReceiveFrameAsync(ControlProtocol.MaxFrameBytes, cancellation).ConfigureAwait(false);
         // A null frame means the pipe closed before any reply arrived; the service may or may not
         // have applied the request.
         if (body == null)

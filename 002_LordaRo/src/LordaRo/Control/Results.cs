@@ -1,4 +1,5 @@
 using System;
+using ControlProtocol2;
 
 namespace LordaRo.Control;
 
@@ -18,7 +19,7 @@ public sealed record LoginResult(
         // The token member is never read here, only a fixed placeholder is shown, so no value of
         // Token can reach a log. ExpiresAt uses the round-trip "O" format, which keeps its full
         // precision and Kind, and a missing expiry prints as the word null.
-        return $"LoginResult {{ Token = {"[redacted]"}, ExpiresAt = {ExpiresAt?.ToString("O") ?? "null"} }}";
+        return $"LoginResult {{ Token = {Labels.Placeholder}, ExpiresAt = {ExpiresAt?.ToString("O") ?? "null"} }}";
     }
 }
 
@@ -77,7 +78,7 @@ public sealed record AccountInfoResult(
         // milliseconds rather than through the ExpiresAt view.
         return $"AccountInfoResult {{ Plan = {Plan}, Status = {Status}, " +
             $"ExpiresAtMs = {ExpiresAtMs}, Devices = {Devices}/{DeviceLimit}, " +
-            $"SessionToken = {(SessionToken is null ? "null" : "[redacted]")} }}";
+            $"SessionToken = {(SessionToken is null ? "null" : Labels.Placeholder)} }}";
     }
 }
 
@@ -98,7 +99,7 @@ public sealed record PayTicketResult(
     {
         // Only the fixed placeholder stands in for Url, so the payment link never reaches a log.
         // The expiry stays in raw epoch milliseconds.
-        return $"PayTicketResult {{ Url = {"[redacted]"}, ExpiresAtMs = {ExpiresAtMs} }}";
+        return $"PayTicketResult {{ Url = {Labels.Placeholder}, ExpiresAtMs = {ExpiresAtMs} }}";
     }
 }
 

@@ -215,7 +215,7 @@ public sealed class StatusSubscription : IAsyncDisposable, IDisposable
                     {
                          heartbeat = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
                          heartbeat.CancelAfter(options.HeartbeatTimeout);
-                         read = session.Connection.ReceiveFrameAsync(65_536, heartbeat.Token);
+                         read = session.Connection.ReceiveFrameAsync(ControlProtocol.MaxFrameBytes, heartbeat.Token);
                     }
                     Task winner = await Task.WhenAny(read, generationChange)
                                              .ConfigureAwait(false);
