@@ -33,13 +33,13 @@ public static class ErrorText
     public static string Code(string code)
     {
         if (InternalReasons.TryGetValue(code, out var reason)) return reason;
-        var response = ResponseIndex(ControlWire.ResponseCodes, code);
+        var response = IndexOf(ControlWire.ResponseCodes, code);
         // The position of the string in ControlWire's list is cast directly to the enum, so the
         // list order must match the enum values.
         if (response >= 0) return Response((ResponseCode)response);
         var failure = FailureOf(code);
         if (failure is { } value) return Failure(value);
-        var status = ResponseIndex(ControlWire.StatusCodes, code);
+        var status = IndexOf(ControlWire.StatusCodes, code);
         return status >= 0 ? Status((StatusCode)status) : UnknownCode;
     }
 
@@ -80,7 +80,7 @@ public static class ErrorText
         ControlFailure.InvalidResponse => "invalid_response",
         _ => "rejected"
     };
-    private static int ResponseIndex(IReadOnlyList<string> names, string wanted)
+    private static int IndexOf(IReadOnlyList<string> names, string wanted)
     {
         for (var index = 0; index < names.Count; index++)
             if (string.Equals(names[index], wanted, StringComparison.Ordinal)) return index;

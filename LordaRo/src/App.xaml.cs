@@ -309,9 +309,9 @@ internal sealed class TrayIcon : IDisposable
             double dx = x < rounded ? rounded - x - 0.5 : x >= size - rounded ? x - (size - rounded) + 0.5 : 0;
             double dy = y < rounded ? rounded - y - 0.5 : y >= size - rounded ? y - (size - rounded) + 0.5 : 0;
             if (dx * dx + dy * dy > rounded * rounded) continue;
-            bool mane = x >= size * 0.30 && x < size * 0.46 && y >= size * 0.20 && y < size * 0.80;
-            bool jaw = x >= size * 0.30 && x < size * 0.72 && y >= size * 0.64 && y < size * 0.80;
-            pixels[y * size + x] = mane || jaw ? unchecked((int)0xFF111318) : unchecked((int)0xFFB7ED53);
+            bool stem = x >= size * 0.30 && x < size * 0.46 && y >= size * 0.20 && y < size * 0.80;
+            bool foot = x >= size * 0.30 && x < size * 0.72 && y >= size * 0.64 && y < size * 0.80;
+            pixels[y * size + x] = stem || foot ? unchecked((int)0xFF111318) : unchecked((int)0xFFB7ED53);
         }
         var info = new NativeTray.BitmapInfoHeader
         {

@@ -89,8 +89,8 @@ internal static partial class ControlCodec
 
         // This round trip is the final gate. Parameter values such as ids and lengths are only
         // validated by DecodeRequest, not by WriteParams.
-        var checked_ = DecodeRequest(result);
-        if (!checked_.Ok || checked_.Request!.Method != request.Method || checked_.Request.RequestId != request.RequestId)
+        var roundTrip = DecodeRequest(result);
+        if (!roundTrip.Ok || roundTrip.Request!.Method != request.Method || roundTrip.Request.RequestId != request.RequestId)
         {
             throw ProtocolException();
         }
