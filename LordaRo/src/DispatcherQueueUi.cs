@@ -12,5 +12,5 @@ internal sealed class DispatcherQueueUi(DispatcherQueue queue) : IUiDispatcher
     /// the action then never runs.
     /// </summary>
     public bool Post(Action action)
-        => queue.TryEnqueue(new DispatcherQueueHandler(() => action()));
+        => queue.TryEnqueue(() => action());
 }
